@@ -1,0 +1,89 @@
+using System.Windows.Input;
+using Elsavan.Core.Contracts;
+using Elsavan.Utility.Globalization.Resx;
+using Xamarin.Forms;
+using Elsavan.Utility.Attributes;
+using Elsavan.SQLiteInteractions;
+using Elsavan.Core.Models.Settings;
+using Xamarin.Essentials;
+
+namespace Elsavan.PageModels
+{
+	/// <summary>
+	/// Web chat configurator. NetworkLost drives the connection-lost warning with its Header and
+	/// Message texts.
+	/// </summary>
+	public class WebChatBotConfigurationPageModel : BasePageModel
+	{
+		private bool _networkLost;
+
+		private string _locale;
+		private string _dealer;
+		private string _unit;
+
+		public WebViewSource WebViewSource { get; set; }
+		public ICommand BackCommand { get; set; }
+		public ICommand ExitCommand { get; set; }
+
+		public bool NetworkLost
+		{
+			get => _networkLost;
+			set
+			{
+				_networkLost = value;
+				RaisePropertyChanged(nameof(NetworkLost));
+			}
+		}
+		public string Header => AppResources.InternetConnectionLost;
+		public string Message => AppResources.ConfigurationUnableToProceed;
+
+		public WebChatBotConfigurationPageModel(IUserSettings settings, ILicenseClientService licenseService)
+		{
+			// A missing licence service or licence sends a fixed placeholder as the dealer value.
+			_dealer = licenseService?.License?.DealerNumber ?? "App Not Registered";
+			_unit = settings.UnitsOfMeasureSelection.ToString();
+			_locale = settings.LanguageSelection;
+
+			BackCommand = new Command(async () => { await CoreMethods.PopPageModel(false, true); });
+			// Pops two pages: this one and the page that opened it.
+			ExitCommand = new Command(async () =>
+			{
+				await CoreMethods.PopPageModel(false, true);
+				await CoreMethods.PopPageModel(false, true);
+			});
+
+			// Subscribed for as long as this instance lives; there is no matching unsubscribe
+			// here.
+			Connectivity.ConnectivityChanged += OnConnectivityChanged;
+		}
+
+		private void OnConnectivityChanged(object sender, ConnectivityChangedEventArgs e)
+		{
+			// Any access level short of full internet, such as local or constrained, counts as
+			// lost.
+			if (e.NetworkAccess != NetworkAccess.Internet)
+			{
+				NetworkLost = true;
+			}
+			else
+			{
+				NetworkLost = false;
+			}
+		}
+
+		public override void Init(object initData)
+		{
+			// initData must be a (moduleId, conversationId) string tuple; anything else throws an
+			// invalid cast.
+			var(moduleId, conversationId) = ((string,string))initData ;
+
+			// Values are inserted without URL encoding, and the theme is always "dark".
+			var url =
+				$"https://chatbot-host.example/?id={conversationId}&locale={_locale}&theme={"Dark".ToLower()}&dealer={_dealer}&units={_unit}&config={moduleId}";
+
+			WebViewSource = new UrlWebViewSource { Url = url };
+			
+			base.Init(initData);
+		}
+	}
+}

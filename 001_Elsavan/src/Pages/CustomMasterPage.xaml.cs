@@ -1,0 +1,21 @@
+using Essential;
+using Elsavan.ViewModels;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace Elsavan.Pages
+{
+	[XamlCompilation(XamlCompilationOptions.Compile)]
+	public partial class CustomMasterPage : ContentPage
+    {
+		
+
+		public CustomMasterPage ()
+		{
+			// Hide any NavigationPage bar so the logo row serves as header.
+			NavigationPage.SetHasNavigationBar(this, false);
+			InitializeComponent ();
+		}
+		
+    }
+}

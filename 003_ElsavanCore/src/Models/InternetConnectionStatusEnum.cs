@@ -1,0 +1,11 @@
+namespace Elsavan.Core.Models
+{
+    /// <summary>
+    /// Reports whether the Mercury server is reachable.
+    /// </summary>
+    public enum InternetConnectionStatusEnum
+    {
+        MercuryServerOnline,
+        MercuryServerOffline
+    }
+}
