@@ -6,6 +6,8 @@ using Elsavan.Core.Models.Bluetooth.Enum;
 using Xamarin.Forms.Internals;
 using System.Text;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Elsavan.Core.Services.Bluetooth.BLEMessageBroker))]
+
 namespace Elsavan.Core.Services.Bluetooth
 {
     /// <summary>

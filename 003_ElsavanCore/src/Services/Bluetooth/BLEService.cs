@@ -7,6 +7,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using System.Collections.Generic;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Elsavan.Core.Services.Bluetooth.BLEService))]
+
 namespace Elsavan.Core.Services.Bluetooth
 {
     /// <summary>

@@ -1,5 +1,8 @@
 using Elsavan.Core.Contracts;
 using Elsavan.Core.Models.Bluetooth;
+
+[assembly: Xamarin.Forms.Dependency(typeof(Elsavan.Core.Services.Bluetooth.DeviceDataService))]
+
 namespace Elsavan.Core.Services.Bluetooth
 {
     /// <summary>

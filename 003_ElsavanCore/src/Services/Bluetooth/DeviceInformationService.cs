@@ -12,6 +12,8 @@ using Elsavan.Utility.SystemLog;
 using Elsavan.Core.Models.Bluetooth.DeviceInformation;
 using Elsavan.Core.Models.Bluetooth.Enum;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Elsavan.Core.Services.Bluetooth.DeviceInformationService))]
+
 namespace Elsavan.Core.Services.Bluetooth
 {
     public class DeviceInformationService : BluetoothGattService, IDeviceInformationService
@@ -95,7 +97,7 @@ namespace Elsavan.Core.Services.Bluetooth
             // replies arrive; values may still be empty when the message goes out.
             await ReadDeviceInformation();
 
-            MessagingCenter.Send<IDeviceInformationService>(this, "ModuleCloudService Setup Complete");
+            MessagingCenter.Send<IDeviceInformationService>(this, "DeviceInformationService Setup Complete");
         }
 
         private void InitializeService() 

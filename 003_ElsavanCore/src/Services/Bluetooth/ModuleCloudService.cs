@@ -11,6 +11,8 @@ using Elsavan.Core.Models.Bluetooth.Enum;
 using Elsavan.Utility.SystemLog;
 
 
+[assembly: Xamarin.Forms.Dependency(typeof(Elsavan.Core.Services.Bluetooth.ModuleCloudService))]
+
 namespace Elsavan.Core.Services.Bluetooth
 {
     /// <summary>

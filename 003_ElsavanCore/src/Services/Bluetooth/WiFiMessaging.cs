@@ -1,5 +1,4 @@
 using System.Net.NetworkInformation;
-using Elsavan.Models;
 
 namespace Elsavan.Core.Services.Bluetooth
 {

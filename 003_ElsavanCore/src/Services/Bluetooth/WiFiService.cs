@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Elsavan.Core.Contracts;
-using Elsavan.Core.Helpers;
 using Elsavan.Core.Models.Bluetooth;
 using Elsavan.Core.Models.Bluetooth.Enum;
 using Elsavan.Core.Models.Bluetooth.WiFi;
@@ -11,6 +10,8 @@ using Elsavan.Core.Services;
 using Elsavan.Utility;
 using Elsavan.Utility.SystemLog;
 using Xamarin.Forms;
+
+[assembly: Xamarin.Forms.Dependency(typeof(Elsavan.Core.Services.Bluetooth.WiFiService))]
 
 namespace Elsavan.Core.Services.Bluetooth
 {
@@ -104,6 +105,10 @@ namespace Elsavan.Core.Services.Bluetooth
                     {
                         await OnCharacteristicChanged(arg);
                     });
+                // Replies to ReadConnectionStatus and ReadServiceVersion arrive as reads.
+                MessagingCenter.Subscribe<IBLEMessageBroker, BLECharacteristicData>(this,
+                    broker.BuildMessageKey(_gattServiceInfo.Name, BLEMessageTypes.CharacteristicRead),
+                    async (sender, arg) => await OnCharacteristicChanged(arg));
             }
         }
 
@@ -111,6 +116,8 @@ namespace Elsavan.Core.Services.Bluetooth
         {
             MessagingCenter.Unsubscribe<IBLEMessageBroker, BLECharacteristicData>(this,
                 broker.BuildMessageKey(_gattServiceInfo.Name, BLEMessageTypes.CharacteristicChanged));
+            MessagingCenter.Unsubscribe<IBLEMessageBroker, BLECharacteristicData>(this,
+                broker.BuildMessageKey(_gattServiceInfo.Name, BLEMessageTypes.CharacteristicRead));
         }
 
         private async Task ConfigureCharacteristicNotification()
