@@ -61,7 +61,7 @@ namespace Elsavan.Utility
         /// data is not null. The pop is skipped when the popup stack is empty, so calling with no
         /// popup open does not throw.
         /// </summary>
-        public static async Task PopPopupPageModel(this FreshBasePageModel pageModel, object data, bool animate = true)
+        public static async Task PopPopupPageModel(this FreshBasePageModel pageModel, object data = null, bool animate = true)
         {
             if (pageModel?.PreviousPageModel != null && data != null)
             {
