@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Pages;
-using Xamarin.Forms;
 
 namespace Rg.Plugins.Popup.Services
 {
@@ -40,9 +39,6 @@ namespace Rg.Plugins.Popup.Services
         {
             lock (_stack)
                 _stack.Add(page);
-            // Parented to the application, so its dynamic resources (themes) resolve.
-            if (page.Parent == null)
-                page.Parent = Application.Current;
             page.IsPlatformEnabled = true;
             page.SendAppearing();
             Pushed?.Invoke(this, page);
