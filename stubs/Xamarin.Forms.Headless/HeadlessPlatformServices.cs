@@ -28,7 +28,7 @@ namespace Xamarin.Forms.Headless
 
         public void BeginInvokeOnMainThread(Action action) => _main.Enqueue(action);
 
-        public Ticker CreateTicker() => new HeadlessTicker(_main);
+        public Ticker CreateTicker() => new HeadlessTicker();
 
         public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
 
@@ -86,25 +86,17 @@ namespace Xamarin.Forms.Headless
             new SizeRequest(new Size(0, 0));
     }
 
+    // Animations are off, as when a phone's animator duration scale is 0: they end at once.
     internal class HeadlessTicker : Ticker
     {
-        private readonly MainThread _main;
-        private Timer _timer;
-
-        public HeadlessTicker(MainThread main)
-        {
-            _main = main;
-        }
+        public override bool SystemEnabled => false;
 
         protected override void EnableTimer()
         {
-            _timer = new Timer(_ => _main.Enqueue(() => SendSignals()), null, 16, 16);
         }
 
         protected override void DisableTimer()
         {
-            _timer?.Dispose();
-            _timer = null;
         }
     }
 
