@@ -174,6 +174,22 @@ namespace Xamarin.Forms.Headless
             return texts;
         }
 
+        // The element and its children, all levels, of type T (e.g. the Buttons of a page).
+        public static IReadOnlyList<T> Find<T>(Element root) where T : Element
+        {
+            var found = new List<T>();
+            var stack = new Stack<Element>(new[] { root });
+            while (stack.Count > 0)
+            {
+                var element = stack.Pop();
+                if (element is T match)
+                    found.Add(match);
+                foreach (var child in ((IElementController)element).LogicalChildren.Reverse())
+                    stack.Push(child);
+            }
+            return found;
+        }
+
         // Type, title and texts of a page, as the host prints it.
         public static string Describe(Page page) =>
             page.GetType().Name + (string.IsNullOrEmpty(page.Title) ? "" : " '" + page.Title + "'") +
