@@ -17,7 +17,7 @@ namespace Elsavan.Core.Contracts
         /// <summary>
         /// Returns a success flag paired with a string rather than throwing on a failed sign-in.
         /// </summary>
-        Task<ValueTuple<bool, string>> LoginAsync();
+        Task<(bool isSuccessful, string error)> LoginAsync();
 
         bool IsUserAuthenticated { get; }
 

@@ -63,7 +63,7 @@ namespace Elsavan.Core.Services.Cloud
         /// Returns (success, code); the code is "success", "error", "cancel" or
         /// "cancel-subsection", and callers branch on these strings.
         /// </summary>
-        public async Task<(bool, string)> LoginAsync()
+        public async Task<(bool isSuccessful, string error)> LoginAsync()
         {
             try
             {
