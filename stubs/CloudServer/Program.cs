@@ -16,7 +16,6 @@ var port = args.Length > 0 ? int.Parse(args[0]) : 5080;
 var dataFile = args.Length > 1 ? args[1]
     : Environment.GetEnvironmentVariable("CLOUDSERVER_DATA") ?? Path.Combine(AppContext.BaseDirectory, "devices.json");
 var data = JsonNode.Parse(File.ReadAllText(dataFile), null, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip });
-var latest = (string)data["LatestFirmwareVersion"];
 
 var builder = WebApplication.CreateBuilder();
 builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
@@ -33,7 +32,7 @@ app.Use((ctx, next) =>
 });
 app.UseRouting();
 
-JsonNode Device(string id) => data["Devices"].AsArray()
+JsonNode Device(string id) => data.AsArray()
     .FirstOrDefault(d => (string)d["SerialNumber"] == id || (string)d["DeviceId"] == id);
 bool HasApiKey(HttpContext ctx) => ctx.Request.Headers.ContainsKey("X-Callisto-ApiKey");
 var asIs = new JsonSerializerOptions { PropertyNamingPolicy = null };
@@ -54,8 +53,8 @@ app.MapGet("/Devices/{serial}/FirmwareCheck", (string serial, HttpContext ctx) =
     : Device(serial) is JsonNode d ? Results.Json(new
     {
         CurrentVersion = (string)d["FirmwareVersion"],
-        LatestVersion = latest,
-        UpdateAvailable = (string)d["FirmwareVersion"] != latest
+        LatestVersion = (string)d["LatestFirmwareVersion"],
+        UpdateAvailable = (string)d["FirmwareVersion"] != (string)d["LatestFirmwareVersion"]
     }, asIs) : Results.NotFound());
 
 app.MapGet("/Devices/{serial}/Status", (string serial, HttpContext ctx) =>
@@ -67,7 +66,7 @@ app.MapGet("/Devices/{serial}/Status", (string serial, HttpContext ctx) =>
         ConnectionState = (string)d["ConnectionState"],
         Status = (string)d["Status"],
         DeviceToCloudMessageTest = (string)d["DeviceToCloudMessageTest"],
-        DesiredFirmwareVersion = latest,
+        DesiredFirmwareVersion = (string)d["LatestFirmwareVersion"],
         ReportedFirmwareVersion = (string)d["FirmwareVersion"]
     }, asIs) : Results.NotFound());
 
