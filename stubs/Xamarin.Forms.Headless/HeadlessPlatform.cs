@@ -42,6 +42,7 @@ namespace Xamarin.Forms.Headless
             };
             Device.PlatformServices = new HeadlessPlatformServices(_main);
             Device.SetIdiom(TargetIdiom.Phone);
+            Device.Info = new HeadlessDeviceInfo();
             DependencyService.Register<ISystemResourcesProvider, HeadlessSystemResources>();
             MessagingCenter.Subscribe<Page, AlertArguments>(Lock, Page.AlertSignalName, (page, args) => Show(new HeadlessDialog(page, args)));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(Lock, Page.ActionSheetSignalName, (page, args) => Show(new HeadlessDialog(page, args)));

@@ -100,6 +100,14 @@ namespace Xamarin.Forms.Headless
         }
     }
 
+    // A phone screen of 1080 x 1920 pixels at 2.625 pixels per unit.
+    internal class HeadlessDeviceInfo : DeviceInfo
+    {
+        public override Size PixelScreenSize => new Size(1080, 1920);
+        public override Size ScaledScreenSize => new Size(1080 / ScalingFactor, 1920 / ScalingFactor);
+        public override double ScalingFactor => 2.625;
+    }
+
     internal class HeadlessSystemResources : ISystemResourcesProvider
     {
         public IResourceDictionary GetSystemResources() => new ResourceDictionary();
