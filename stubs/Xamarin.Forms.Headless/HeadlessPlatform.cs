@@ -33,20 +33,20 @@ namespace Xamarin.Forms.Headless
                 if (_main != null)
                     return;
                 _main = new MainThread();
+                _main.Error += e =>
+                {
+                    lock (Lock)
+                        UnhandledErrors.Add(e);
+                    Report("Unhandled exception on the main thread: " + e);
+                };
+                Device.PlatformServices = new HeadlessPlatformServices(_main);
+                Device.SetIdiom(TargetIdiom.Phone);
+                Device.Info = new HeadlessDeviceInfo();
+                DependencyService.Register<ISystemResourcesProvider, HeadlessSystemResources>();
+                MessagingCenter.Subscribe<Page, AlertArguments>(Lock, Page.AlertSignalName, (page, args) => Show(new HeadlessDialog(page, args)));
+                MessagingCenter.Subscribe<Page, ActionSheetArguments>(Lock, Page.ActionSheetSignalName, (page, args) => Show(new HeadlessDialog(page, args)));
+                PopupNavigation.Instance.Pushed += (sender, popup) => PopupShown?.Invoke(null, popup);
             }
-            _main.Error += e =>
-            {
-                lock (Lock)
-                    UnhandledErrors.Add(e);
-                Report("Unhandled exception on the main thread: " + e);
-            };
-            Device.PlatformServices = new HeadlessPlatformServices(_main);
-            Device.SetIdiom(TargetIdiom.Phone);
-            Device.Info = new HeadlessDeviceInfo();
-            DependencyService.Register<ISystemResourcesProvider, HeadlessSystemResources>();
-            MessagingCenter.Subscribe<Page, AlertArguments>(Lock, Page.AlertSignalName, (page, args) => Show(new HeadlessDialog(page, args)));
-            MessagingCenter.Subscribe<Page, ActionSheetArguments>(Lock, Page.ActionSheetSignalName, (page, args) => Show(new HeadlessDialog(page, args)));
-            PopupNavigation.Instance.Pushed += (sender, popup) => PopupShown?.Invoke(null, popup);
         }
 
         // Creates the app on the main thread, shows its main page and sends it start. Dialogs,
