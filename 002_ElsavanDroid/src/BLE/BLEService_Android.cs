@@ -13,7 +13,8 @@ using Android.Bluetooth.LE;
 using System.Linq;
 using System.Timers;
 using Elsavan.Core.Models.Bluetooth.Enum;
-using Elsavan.Utility.ModuleInfoUtils;
+
+[assembly: Xamarin.Forms.Dependency(typeof(Elsavan.Droid.BLE.BLEService_Android))]
 
 namespace Elsavan.Droid.BLE
 {
@@ -140,11 +141,11 @@ namespace Elsavan.Droid.BLE
         /// </summary>
         private void ScanTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            Device.BeginInvokeOnMainThread(() =>
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
             {
                 if(_isScanning)
                 {
-                    // Passing false stops the scan without sending IDLE, so the TIMEOUT below is
+                    // Passing false stops the scan without sending INACTIVE, so the TIMEOUT below is
                     // the only state published.
                     StopScanningForDevices(false);
 
@@ -260,7 +261,7 @@ namespace Elsavan.Droid.BLE
             {
                 //disconnected
                 case ProfileState.Disconnected:
-                    UpdateBLEState(BLEStates.NOT_CONNECTED);
+                    UpdateBLEState(BLEStates.DISCONNECTED);
                     break;
 
                 //connecting
@@ -274,7 +275,7 @@ namespace Elsavan.Droid.BLE
                     SetConnectedDevice(gatt);
 
                     // CONNECTED is published before service discovery. Subscribers must wait for
-                    // CONNECTED_SERVICES_DISCOVERED before they use characteristics.
+                    // SERVICES_DISCOVERED before they use characteristics.
                     UpdateBLEState(BLEStates.CONNECTED);
 
                     // Only a long reconnect discovers services here. On other paths the caller
@@ -323,7 +324,7 @@ namespace Elsavan.Droid.BLE
             {
                 _longReconnect = false;
             }
-            UpdateBLEState(BLEStates.CONNECTED_SERVICES_DISCOVERED);
+            UpdateBLEState(BLEStates.SERVICES_DISCOVERED);
         }
 
         private void TestServices()
@@ -569,11 +570,11 @@ namespace Elsavan.Droid.BLE
             // instead of failing straight away.
             device.ConnectGatt(Android.App.Application.Context, true, _gattCallback);
 
-            // PAIRED is only sent for a bonded device, and it is always followed by CONNECTING,
+            // BONDED is only sent for a bonded device, and it is always followed by CONNECTING,
             // which becomes the resulting state.
             if (device.BondState == Bond.Bonded)
             {
-                UpdateBLEState(BLEStates.PAIRED);
+                UpdateBLEState(BLEStates.BONDED);
             }
 
             UpdateBLEState(BLEStates.CONNECTING);
@@ -746,7 +747,7 @@ namespace Elsavan.Droid.BLE
 
             if(sendmessage)
             {
-                UpdateBLEState(BLEStates.IDLE);
+                UpdateBLEState(BLEStates.INACTIVE);
             }
         }
 

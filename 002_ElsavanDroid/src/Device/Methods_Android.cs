@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 using Elsavan.Core.Contracts;
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(Elsavan.Droid.Device.Methods_Android))]
+
 namespace Elsavan.Droid.Device
 {
     [Android.Runtime.Preserve(AllMembers = true)]
