@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using Xamarin.Essentials;
 using FreshMvvm;
 using Elsavan.Core.Contracts;
@@ -149,7 +148,7 @@ namespace Elsavan.PageModels
                 return;
             // Limited connectivity is treated like offline here, so registration is only tried on
             // a full connection.
-            if (internetConnectionStatus.ConnectionStatus == InternetConnectionStatusEnum.LimitedConnectivity) 
+            if (internetConnectionStatus.ConnectionStatus == InternetConnectionStatusEnum.MercuryServerOffline) 
                 return;
             // ConfigureAwait(false) may resume off the UI thread, which is why the switch below
             // goes through BeginInvokeOnMainThread.

@@ -923,14 +923,14 @@ namespace Elsavan.PageModels
 
         async Task OnServiceSetupComplete()
         {
-            if ((_currentModuleCloudState == ModuleCloudState.Downloading || _currentModuleCloudState == ModuleCloudState.Preperation) && Progress < 100)
+            if ((_currentModuleCloudState == ModuleCloudState.Updating || _currentModuleCloudState == ModuleCloudState.Syncing) && Progress < 100)
             {
                 return;
             }
 
             MessagingCenter.Unsubscribe<IModuleCloudService>(this, "ModuleCloudService Setup Complete");
 
-            if ((_currentModuleCloudState == ModuleCloudState.Downloading || _currentModuleCloudState == ModuleCloudState.Preperation) && Progress == 100)
+            if ((_currentModuleCloudState == ModuleCloudState.Updating || _currentModuleCloudState == ModuleCloudState.Syncing) && Progress == 100)
             {
                 await OnUpdateComplete();
             }
@@ -985,15 +985,15 @@ namespace Elsavan.PageModels
         {
             _currentModuleCloudState = state;
 
-            if (state == ModuleCloudState.Downloading)
+            if (state == ModuleCloudState.Updating)
             {
                 Status = AppResources.DownloadingFirmware;
             }
-            else if (state == ModuleCloudState.Complete)
+            else if (state == ModuleCloudState.UpdateComplete)
             {
                 await OnUpdateComplete();
             }
-            else if (state == ModuleCloudState.Error)
+            else if (state == ModuleCloudState.UpdateFailed)
             {
                 MessagingCenter.Unsubscribe<IModuleCloudService, ModuleCloudState>(this, ModuleCloudServiceMessaging.ControlPointStatus);
                 Status = AppResources.UpdateFailed;
@@ -1011,7 +1011,7 @@ namespace Elsavan.PageModels
 
         void OnControlPointUpdateProgress(int progress)
         {
-            if (_currentModuleCloudState == ModuleCloudState.Downloading)
+            if (_currentModuleCloudState == ModuleCloudState.Updating)
             {
                 Progress = progress;
             }

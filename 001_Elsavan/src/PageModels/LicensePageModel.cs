@@ -3,12 +3,10 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Xamarin.Forms;
 using Elsavan.Core.Contracts;
-using Elsavan.Views.Pages;
 using Rg.Plugins.Popup.Services;
 using Elsavan.Controls.Popups;
 using Mercury.Licensing.Infrastructure.Models;
 using Elsavan.Core.Models.License;
-using Elsavan.Core.Utility;
 using FreshMvvm;
 
 namespace Elsavan.PageModels

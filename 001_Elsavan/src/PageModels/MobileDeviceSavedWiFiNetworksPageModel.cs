@@ -10,7 +10,6 @@ using Elsavan.Utility.Globalization.Resx;
 using Elsavan.Database;
 using Elsavan.Database.Models;
 using Xamarin.Forms;
-using Elsavan.Core.Utility.Events;
 using Elsavan.Utility;
 using Xamarin.Essentials;
 

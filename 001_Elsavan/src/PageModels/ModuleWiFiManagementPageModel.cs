@@ -260,7 +260,7 @@ namespace Elsavan.PageModels
             IsLoading = true;
 
             // Temp hack to set state of firmware to be ready to receive delete command
-            var accessPoint = new AccessPoint { AutoConnect = true, BSSID = "00:00:00:00:00:00", Passphrase = "blah", Security = WiFiSecurity.WPA2_PSK, SSID = "Unknown" };
+            var accessPoint = new AccessPoint { AutoConnect = true, BSSID = "00:00:00:00:00:00", Passphrase = "blah", Security = WiFiSecurity.WPA_WPA2_PSK, SSID = "Unknown" };
             DependencyService.Get<IWiFiService>().SaveAccessPoint(accessPoint);
             await Task.Delay(500); // Need some delay between commands
 

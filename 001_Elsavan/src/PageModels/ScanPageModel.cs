@@ -33,6 +33,7 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 
 using Timer = System.Timers.Timer;
+using PermissionStatus = Plugin.Permissions.Abstractions.PermissionStatus;
 
 namespace Elsavan.PageModels
 {
@@ -977,7 +978,7 @@ namespace Elsavan.PageModels
                     AutoConnect = true,
                     BSSID = "00:00:00:00:00:00",
                     Passphrase = "blah",
-                    Security = Core.Models.Bluetooth.WiFi.WiFiSecurity.WPAWPA2Personal,
+                    Security = Core.Models.Bluetooth.WiFi.WiFiSecurity.WPA_WPA2_PSK,
                     SSID = "Unknown",
                     Index = 0
                 };

@@ -1,4 +1,3 @@
-using Elsavan.Controls.CommunicationTitle;
 using Elsavan.Core.Contracts;
 using Elsavan.Core.Models.Bluetooth;
 using Elsavan.Core.Models.Bluetooth.WiFi;
@@ -636,7 +635,7 @@ namespace Elsavan.PageModels
                 await this.PushPopupPageModel<EnterWiFiNetworkManuallyPopupPageModel>(options);
 
             }
-            else if (_selectedWiFiNetwork.Security != WiFiSecurity.None)
+            else if (_selectedWiFiNetwork.Security != WiFiSecurity.Open)
             {
                 EnterWiFiPasswordPopupPageOptions options = new EnterWiFiPasswordPopupPageOptions
                 {
@@ -713,7 +712,7 @@ namespace Elsavan.PageModels
             // If networkName is hidden, requires a manual connect.
             bool requiresManualConnect = matchingNetwork.IsHidden;
 
-            if (matchingNetwork.Security != WiFiSecurity.None)
+            if (matchingNetwork.Security != WiFiSecurity.Open)
             {
                 try
                 {

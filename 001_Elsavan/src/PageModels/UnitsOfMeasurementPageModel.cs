@@ -1,5 +1,4 @@
 using Rg.Plugins.Popup.Services;
-using Essential.Interfaces;
 using Elsavan.Controls.Popups;
 using Elsavan.Core.Contracts;
 using Elsavan.Core.Services;
@@ -37,9 +36,9 @@ namespace Elsavan.PageModels
                 }
                 else if (choice.Equals(AppResources.ImperialUS))
                 {
-                    if (_settings.UnitsOfMeasureSelection == UnitsOfMeasure.ImperialUS) return;
+                    if (_settings.UnitsOfMeasureSelection == UnitsOfMeasure.Imperial) return;
 
-                    _settings.UnitsOfMeasureSelection = UnitsOfMeasure.ImperialUS;
+                    _settings.UnitsOfMeasureSelection = UnitsOfMeasure.Imperial;
                 }
             };
 

@@ -120,7 +120,7 @@ namespace Elsavan.PageModels
 					this.ReleaseTapLock();
 					await PopupNavigation.Instance.PopAsync();
 				}
-				else if (firstInternetConnectionStatusModel.ConnectionStatus == InternetConnectionStatusEnum.MercuryServersNotCallable)
+				else if (firstInternetConnectionStatusModel.ConnectionStatus == InternetConnectionStatusEnum.MercuryServerOffline)
 				{
 					ErrorMessage = AppResources.CanNotReachMercuryServers;
 					this.ReleaseTapLock();

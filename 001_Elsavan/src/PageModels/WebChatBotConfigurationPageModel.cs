@@ -3,8 +3,6 @@ using Elsavan.Core.Contracts;
 using Elsavan.Utility.Globalization.Resx;
 using Xamarin.Forms;
 using Elsavan.Utility.Attributes;
-using Elsavan.SQLiteInteractions;
-using Elsavan.Core.Models.Settings;
 using Xamarin.Essentials;
 
 namespace Elsavan.PageModels

@@ -1,4 +1,3 @@
-using Elsavan.Data;
 using Elsavan.Models;
 using Elsavan.Utility;
 using Elsavan.Utility.Globalization;

@@ -1,5 +1,3 @@
-using Essential;
-using Elsavan.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,7 +1,6 @@
 #pragma warning disable
 namespace Elsavan.Pages
 {
-	[global::Xamarin.Forms.Xaml.XamlFilePath("Pages/RegistrationErrorPage.xaml")]
 	[global::Xamarin.Forms.Xaml.XamlCompilation(global::Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
 	public partial class RegistrationErrorPage : global::Xamarin.Forms.ContentPage
 	{

@@ -10,13 +10,9 @@ namespace Elsavan.Pages
     using Xamarin.Forms.Xaml;
     using Xamarin.Essentials;
 
-    using FreshIOC;
-
     using Mercury.Licensing;
     using Mercury.Licensing.Infrastructure;
 
-    using Elsavan.ViewModels;
-    using Elsavan.Utility.Messaging;
 
     [XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class SelectCalistoModuleWiFiPage : ContentPage

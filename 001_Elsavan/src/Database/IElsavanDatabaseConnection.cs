@@ -1,0 +1,9 @@
+using SQLite;
+
+namespace Elsavan.Database
+{
+	public interface IElsavanDatabaseConnection
+	{
+		SQLiteAsyncConnection Connection { get; }
+	}
+}

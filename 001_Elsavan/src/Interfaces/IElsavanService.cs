@@ -1,0 +1,6 @@
+namespace Elsavan.Interfaces
+{
+    public interface IElsavanService
+    {
+    }
+}
