@@ -62,8 +62,7 @@ namespace Xamarin.Forms.Headless
         public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) =>
             throw new NotSupportedException("Nothing is downloaded on this platform");
 
-        public IIsolatedStorageFile GetUserStoreForApplication() =>
-            throw new NotSupportedException("No isolated storage on this platform");
+        public IIsolatedStorageFile GetUserStoreForApplication() => new HeadlessStorage();
 
         public void OpenUriAction(Uri uri) => HeadlessPlatform.Report("Open " + uri);
 
@@ -97,6 +96,36 @@ namespace Xamarin.Forms.Headless
 
         protected override void DisableTimer()
         {
+        }
+    }
+
+    // The application's store (image cache): a folder under the temporary folder.
+    internal class HeadlessStorage : IIsolatedStorageFile
+    {
+        private static readonly string Root = Path.Combine(Path.GetTempPath(), "xamarin-forms-headless");
+
+        private static string Full(string path) => Path.Combine(Root, path);
+
+        public Task CreateDirectoryAsync(string path)
+        {
+            Directory.CreateDirectory(Full(path));
+            return Task.CompletedTask;
+        }
+
+        public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+
+        public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) =>
+            Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Full(path))));
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) =>
+            OpenFileAsync(path, mode, access, FileShare.Read);
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Full(path)));
+            return Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
         }
     }
 
