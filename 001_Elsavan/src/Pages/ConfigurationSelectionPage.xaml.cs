@@ -1,4 +1,3 @@
-using Elsavan.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -1,9 +1,11 @@
 using System.ComponentModel;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 using Elsavan.PageModels;
 
 namespace Elsavan.Pages
 {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ConnectedModulePage : ContentPage
     {
         private ConnectedModulePageModel _pageModel;

@@ -4,17 +4,30 @@ using Polly;
 using Xamarin.Forms;
 using Rg.Plugins.Popup.Extensions;
 using Elsavan.Utility;
+using Elsavan.Interfaces;
 
-namespace Elsavan.ViewModels
+namespace Elsavan.PageModels
 {
     /// <summary>
-    /// Holds no state of its own; anything the view binds to must come from BaseViewModel.
+    /// Popup page model of CommunicationPage; its view binds to Caller, the page model that
+    /// pushed the popup (passed as init data) and drives it.
     /// </summary>
-    public class CommunicationViewModel : BaseViewModel
+    public class CommunicationPageModel : BasePageModel
     {
-        public CommunicationViewModel()
+        public CommunicationPageModel()
         {
             
+        }
+
+        public IMercuryCommunicationPage Caller { get; private set; }
+
+        /// <summary>
+        /// Runs before the page's BindingContext is set, so the view's binding to Caller sees it.
+        /// </summary>
+        public override void Init(object initData)
+        {
+            Caller = initData as IMercuryCommunicationPage;
+            base.Init(initData);
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using Elsavan.Controls;
-using Elsavan.ViewModels;
 using System;
 using Xamarin.Forms;
 
