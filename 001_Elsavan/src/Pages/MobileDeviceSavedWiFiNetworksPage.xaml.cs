@@ -11,6 +11,7 @@ using Xamarin.Forms;
 
 namespace Elsavan.Pages
 {
+    [Xamarin.Forms.Xaml.XamlCompilation(Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
     public partial class MobileDeviceSavedWiFiNetworksPage : ContentPage
     {
         private MobileDeviceSavedWiFiNetworksPageModel _pageModel;
