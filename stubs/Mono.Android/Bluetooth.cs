@@ -162,10 +162,16 @@ namespace Android.Bluetooth
 
         bool Post(Action action)
         {
-            if (_closed)
+            try
+            {
+                if (!_closed)
+                    _queue.Add(action);
+                return !_closed;
+            }
+            catch (InvalidOperationException)
+            {
                 return false;
-            _queue.Add(action);
-            return true;
+            }
         }
 
         /// <summary>Connects when the module is available; with autoConnect it waits for it.</summary>
