@@ -41,6 +41,9 @@ namespace Elsavan.Tests
             CloudConstants.MercuryConfigUrl = Url + "/";
             CloudConstants.MercuryApiUrl = Url + "/";
             AppDomain.CurrentDomain.ProcessExit += (s, e) => StopServer();
+            // DependencyService looks for [assembly: Dependency] once, in the assemblies loaded then.
+            Assembly.Load("Elsavan.Core");
+            Assembly.Load("Elsavan.Droid");
         }
 
         public static App StartApp()
