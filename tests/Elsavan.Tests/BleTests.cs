@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Elsavan.Core.Contracts;
 using Elsavan.Core.Models.Bluetooth;
@@ -21,14 +19,6 @@ namespace Elsavan.Tests
     public class BleTests
     {
         const string OnWiFi = "C4:7F:51:00:04:A1", NotOnWiFi = "C4:7F:51:00:07:C3";
-
-        // DependencyService looks for [assembly: Dependency] once, in the assemblies loaded then.
-        [ModuleInitializer]
-        internal static void LoadPlatformParts()
-        {
-            Assembly.Load("Elsavan.Core");
-            Assembly.Load("Elsavan.Droid");
-        }
 
         static IBLEService Ble
         {
