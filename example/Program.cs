@@ -20,6 +20,9 @@ public static class Program
             CloudConstants.MercuryApiUrl = url + "/";
         }
 
+        // The app keeps its database in the user's documents folder, which a phone always has.
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
+
         // DependencyService finds the platform classes and services by their [assembly: Dependency].
         Assembly.Load("Elsavan.Core");
         Assembly.Load("Elsavan.Droid");
