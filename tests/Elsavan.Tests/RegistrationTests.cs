@@ -64,7 +64,7 @@ namespace Elsavan.Tests
             foreach (var (data, text) in new (object, string)[] { (LicenseStatus.InvalidDealer, "Invalid Dealer Number"), (LicenseStatus.NotFound, "NotFound"), ("License Registration failed", "License Registration failed") })
                 Assert.Contains(text, HeadlessPlatform.Invoke(() => HeadlessPlatform.Texts(FreshPageModelResolver.ResolvePageModel<RegistrationErrorPageModel>(data))));
 
-            // Close ends the process, so it is pressed in a child process (CloseInChildProcess).
+            // Close ends the process, so it is pressed in a child process (StartupHook below).
             var dll = typeof(RegistrationTests).Assembly.Location;
             var start = new ProcessStartInfo("dotnet", $"exec \"{dll}\"") { UseShellExecute = false, RedirectStandardOutput = true };
             start.Environment["DOTNET_STARTUP_HOOKS"] = dll;
