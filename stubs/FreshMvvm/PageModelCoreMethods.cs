@@ -24,6 +24,7 @@ namespace FreshMvvm
 
         private readonly Page _page;
         private readonly FreshBasePageModel _pageModel;
+        private NavigationPage _container;
 
         public PageModelCoreMethods(Page page, FreshBasePageModel pageModel)
         {
@@ -51,12 +52,13 @@ namespace FreshMvvm
                 await _page.Navigation.PushAsync(page, animate);
         }
 
+        // A page model pops from the navigation container it is in, also after its own page is gone.
         public async Task PopPageModel(bool modal = false, bool animate = true)
         {
             if (modal)
                 await _page.Navigation.PopModalAsync(animate);
             else
-                await _page.Navigation.PopAsync(animate);
+                await ((_container = _page.Parent as NavigationPage ?? _container)?.Navigation ?? _page.Navigation).PopAsync(animate);
         }
 
         public async Task PopPageModel(object data, bool modal = false, bool animate = true)
