@@ -37,8 +37,9 @@ namespace Android.App
 
     public class ActivityManager : Java.Lang.Object
     {
-        /// <summary>The process in front of the user; Context.StartActivity of the home screen sends it to the back.</summary>
-        internal static Importance AppImportance = Importance.Foreground;
+        /// <summary>The process in front of the user; Context.StartActivity of the home screen sends it to the back,
+        /// the host sets Foreground again when the user reopens the app.</summary>
+        public static Importance AppImportance = Importance.Foreground;
 
         public static void GetMyMemoryState(RunningAppProcessInfo outState)
         {

@@ -104,7 +104,7 @@ namespace Elsavan.PageModels
 			{
 				_hasThemeBeenUpdated = true;
 			}
-			await CoreMethods.PopPageModel(_hasThemeBeenUpdated, true);
+			await CoreMethods.PopPageModel((object)_hasThemeBeenUpdated, true);
 		}
 
 		public ICommand DoneCommand { get; private set; }

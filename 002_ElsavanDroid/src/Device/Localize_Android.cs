@@ -8,15 +8,17 @@ using Xamarin.Forms;
 namespace Elsavan.Droid.Device
 {
     /// <summary>
-    /// The phone's locale as a .NET culture (e.g. en_US becomes en-US); an unknown one falls back
-    /// to its language, then to English.
+    /// The language chosen in the settings (UserSettings keeps it under "LanguageKey"), else the
+    /// phone's locale as a .NET culture (e.g. en_US becomes en-US); an unknown one falls back to
+    /// its language, then to English.
     /// </summary>
     [Android.Runtime.Preserve(AllMembers = true)]
     public class Localize_Android : ILocalize
     {
         public CultureInfo GetCurrentCultureInfo()
         {
-            string netLanguage = Java.Util.Locale.Default.ToString().Replace('_', '-');
+            string netLanguage = FreshMvvm.FreshIOC.Container.Resolve<Elsavan.Core.Contracts.IPropertyManager>().GetProperty("LanguageKey")
+                ?? Java.Util.Locale.Default.ToString().Replace('_', '-');
             try
             {
                 return new CultureInfo(netLanguage);
