@@ -69,7 +69,12 @@ namespace Elsavan.Tests
 
         static void Disconnected() => Until(() => !Ble.IsModuleConnected, "module disconnected");
 
-        static void Leave() => Ble.Disconnect(false).Wait();
+        // The app's pages go (dropping their module subscriptions) and the module is let go.
+        static void Leave()
+        {
+            HeadlessPlatform.Invoke(() => Application.Current.MainPage = new ContentPage());
+            Ble.Disconnect(false).Wait();
+        }
 
         static void ChooseInConnectedMenu(string entry) => HeadlessPlatform.Invoke(() =>
         {
@@ -122,7 +127,9 @@ namespace Elsavan.Tests
             var page = Connect();
             var model = Model<ConnectedModulePageModel>(page);
             var seen = new List<string>();
+            var bluetooth = new List<string>();
             model.PropertyChanged += (s, e) => { lock (seen) seen.Add(e.PropertyName == "Progress" ? model.Progress.ToString() : e.PropertyName == "Status" ? model.Status : null); };
+            model.PropertyChanged += (s, e) => { if (e.PropertyName == "IsBluetoothModuleConnectedText") lock (bluetooth) bluetooth.Add(model.IsBluetoothModuleConnectedText); };
             try
             {
                 Until(() => model.OtaButtonIsEnabled, "update offered");
@@ -139,6 +146,8 @@ namespace Elsavan.Tests
                     Assert.Equal(new[] { "Connecting...", "0", "Downloading firmware...", "20", "40", "60", "80", "100", "Download complete", "Rebooting module..." }, steps);
                 }
                 Dialog("Update complete").Answer(true);
+                lock (bluetooth)
+                    Assert.Equal(new[] { "Not connected", "Connected" }, bluetooth);
                 Press(page, "Firmware update");
                 var none = Dialog("No updates");
                 Assert.Equal("There are no firmware updates for your module.", none.Message);
