@@ -49,7 +49,8 @@ namespace Android.Bluetooth
 
         internal List<EngineModule> Modules => _modules.Value;
 
-        public bool IsEnabled => true;
+        /// <summary>Bluetooth switched on; a host or test switches it off.</summary>
+        public bool IsEnabled { get; set; } = true;
 
         /// <summary>Reports each module in range that advertises one of the UUIDs, from another thread.</summary>
         public bool StartLeScan(UUID[] serviceUuids, ILeScanCallback callback)

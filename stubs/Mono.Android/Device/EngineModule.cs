@@ -85,6 +85,7 @@ namespace Android.Bluetooth.Simulated
         byte _lastCode;
         CancellationTokenSource _scan = new CancellationTokenSource();
         CancellationTokenSource _update = new CancellationTokenSource();
+        CancellationTokenSource _retry = new CancellationTokenSource();
 
         EngineModule(ModuleData data, Profile profile)
         {
@@ -259,6 +260,7 @@ namespace Android.Bluetooth.Simulated
                 case "WiFi Service/Connect Control Point":
                     if (value[0] == 0x00)
                     {
+                        _retry.Cancel();
                         _data.ConnectedIndex = null;
                         _lastCode = 0;
                         Notify(name, ConnectionStatus());
@@ -359,6 +361,10 @@ namespace Android.Bluetooth.Simulated
                 }
             }
             Notify("WiFi Service/Connect Control Point", ConnectionStatus());
+            // An auto-connect access point that did not join is tried again, and reported, every 5 s.
+            _retry.Cancel();
+            if (_data.ConnectedIndex == null && _connection != null && candidates.Any(a => a.AutoConnect))
+                Later(async t => { await Task.Delay(5000, t); Join(index); }, (_retry = new CancellationTokenSource()).Token);
         }
 
         byte[] ConnectionStatus()
