@@ -12,7 +12,6 @@ using Elsavan.PageModels;
 using Elsavan.Pages;
 using Elsavan.Views.Models;
 using FreshMvvm;
-using Rg.Plugins.Popup.Pages;
 using Xamarin.Forms;
 using Xamarin.Forms.Headless;
 using Xunit;
@@ -281,11 +280,15 @@ namespace Elsavan.Tests
             Assert.Same(App.MainMasterDetailNavigationContainer, HeadlessPlatform.Invoke(() => Application.Current.MainPage));
             Disconnected();
 
-            Connect();
+            Page shown = Connect();
+            var menu = App.ConnectedMasterDetailNavigationContainer;
             foreach (var (entry, type) in new[] { ("Manage saved networks", typeof(MobileDeviceSavedWiFiNetworksPage)), ("Settings", typeof(SettingsPage)), ("About", typeof(AboutPage)), ("Home", typeof(ConnectedModulePage)) })
             {
+                Run(shown, "HamburgerMenuCommand");
+                Assert.True(HeadlessPlatform.Invoke(() => menu.IsPresented), shown.GetType().Name);
                 ChooseInConnectedMenu(entry);
-                Until(() => Shown.GetType() == type, type.Name);
+                Until(() => Shown.GetType() == type && !menu.IsPresented, type.Name);
+                shown = Shown;
             }
             ChooseInConnectedMenu("Back to scan home");
             Dialog("Disconnect module").Answer(true);
