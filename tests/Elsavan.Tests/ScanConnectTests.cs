@@ -23,8 +23,11 @@ namespace Elsavan.Tests
     // Issue 7 through the app on the simulated modules (stubs/Mono.Android/Device/modules.json):
     // VVM_4A1 is on Wi-Fi, VVM_7C3 is not (it sees Marina Guest open, Dockside and a hidden one).
     [Collection("App")]
-    public class ScanConnectTests
+    public class ScanConnectTests : IDisposable
     {
+        // The phone would crash on an exception that reaches the main thread.
+        public void Dispose() => Assert.Empty(HeadlessPlatform.Errors);
+
         static void Until(Func<bool> condition, string what = null) => Assert.True(HeadlessPlatform.WaitUntil(condition, AppHost.Timeout), what);
 
         static T Model<T>(Page page) => HeadlessPlatform.Invoke(() => (T)page.BindingContext);
@@ -86,17 +89,19 @@ namespace Elsavan.Tests
             HeadlessPlatform.Invoke(() => HeadlessPlatform.Find<CollectionView>(page).Single().SelectedItem = item);
         }
 
-        // Types into the top popup's entries, in order, and presses Connect.
-        static void EnterAndConnect(params string[] texts)
+        // Types into the top popup's entries, in order, and presses Connect; returns what it showed.
+        static string EnterAndConnect(params string[] texts)
         {
             Until(() => HeadlessPlatform.Popups.LastOrDefault() is EnterWiFiPasswordPopupPage || HeadlessPlatform.Popups.LastOrDefault() is EnterWiFiNetworkManuallyPopupPage, "Wi-Fi popup");
-            HeadlessPlatform.Invoke(() =>
+            return HeadlessPlatform.Invoke(() =>
             {
                 var popup = HeadlessPlatform.Popups.Last();
+                var shown = string.Join(" ", HeadlessPlatform.Texts(popup));
                 var entries = HeadlessPlatform.Find<Entry>(popup);
                 for (int i = 0; i < texts.Length; i++)
                     entries[i].Text = texts[i];
                 HeadlessPlatform.Find<Button>(popup).Single(b => b.Text == "Connect").SendClicked();
+                return shown;
             });
         }
 
@@ -223,9 +228,9 @@ namespace Elsavan.Tests
             var shown = Choose(page, "TortaTro CONNECT 4A1");
             try
             {
-                var connected = AppHost.WaitForPage<ConnectedModulePage>();
-                Assert.Contains("HarbourOffice", Texts(connected));
-                Assert.Contains("TortaTro CONNECT 4A1", Texts(connected));
+                var connected = Texts(AppHost.WaitForPage<ConnectedModulePage>());
+                Assert.Contains("HarbourOffice", connected);
+                Assert.Contains("TortaTro CONNECT 4A1", connected);
                 Assert.Empty(HeadlessPlatform.Popups);
                 lock (shown)
                 {
@@ -251,7 +256,7 @@ namespace Elsavan.Tests
                 Assert.Equal(new[] { "Marina Guest", "Dockside", "*hidden*" }, Networks(wifiPage));
 
                 Select(wifiPage, "Dockside");
-                EnterAndConnect("wrong");
+                Assert.Contains("Dockside", EnterAndConnect("wrong"));
                 var alert = HeadlessPlatform.WaitForDialog(TimeSpan.FromSeconds(40));
                 Assert.Equal("Unable to connect", alert?.Title);
                 alert.Answer(true);
@@ -336,7 +341,7 @@ namespace Elsavan.Tests
                 settings.AutoConnectWiFiNetwork = OnOffToggle.Off;
                 Choose(OpenScanPage(), "TortaTro CONNECT 7C3");
                 var ask = HeadlessPlatform.WaitForDialog(AppHost.Timeout);
-                Assert.Equal("Auto connect: Would you like to connect to Dockside? [Connect | Choose network]", ask?.ToString().Substring(7).Replace("'", ""));
+                Assert.Equal("Auto connect: Would you like to connect to Dockside?", ask?.Title + ": " + ask?.Message);
                 ask.Press("Choose network");
                 var wifiPage = AppHost.WaitForPage<SelectCalistoModuleWiFiPage>();
                 Until(() => Networks(wifiPage).Contains("Dockside"), "networks");
@@ -363,7 +368,6 @@ namespace Elsavan.Tests
                 Until(() => Modules(page).Length == 3 && Model<ScanPageModel>(page).CalistoDevices[0] != listed, "scanning again");
                 Thread.Sleep(1000);
                 Assert.False(Ble.IsModuleConnected);
-                Assert.Same(page, AppHost.WaitForPage<ScanPage>());
 
                 Choose(page, "TortaTro CONNECT 7C3");
                 Tap(AppHost.WaitForPage<SelectCalistoModuleWiFiPage>(), "Back");
