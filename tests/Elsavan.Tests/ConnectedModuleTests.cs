@@ -145,6 +145,7 @@ namespace Elsavan.Tests
                     Assert.Equal(new[] { "Connecting...", "0", "Downloading firmware...", "20", "40", "60", "80", "100", "Download complete", "Rebooting module..." }, steps);
                 }
                 Dialog("Update complete").Answer(true);
+                Until(() => { lock (bluetooth) return bluetooth.Count >= 2; }, "module back after its reboot");
                 lock (bluetooth)
                     Assert.Equal(new[] { "Not connected", "Connected" }, bluetooth);
                 Press(page, "Firmware update");
