@@ -8,7 +8,10 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using Elsavan.Core.Contracts;
 using Elsavan.Core.Services.Cloud;
+using Elsavan.Pages;
+using FreshMvvm;
 using Xamarin.Forms;
 using Xamarin.Forms.Headless;
 using Xunit;
@@ -88,6 +91,23 @@ namespace Elsavan.Tests
             _server.WaitForExit();
             _server = null;
         }
+
+        // Starts the app with the server and, behind the licence check (it ends on vessel
+        // registration), goes to the main menu as a valid start does.
+        public static ScanHomePage StartAtMainMenu()
+        {
+            StartServer();
+            StartApp();
+            var registration = WaitForPage<VesselAuthenticationPage>();
+            HeadlessPlatform.Invoke(() => ((FreshBasePageModel)registration.BindingContext).CoreMethods.SwitchOutRootNavigation("MainMasterDetail"));
+            return WaitForPage<ScanHomePage>();
+        }
+
+        public static void Until(Func<bool> condition, string what = null) => Assert.True(HeadlessPlatform.WaitUntil(condition, Timeout), what);
+
+        public static T Model<T>(Page page) => HeadlessPlatform.Invoke(() => (T)page.BindingContext);
+
+        public static IBLEService Ble => DependencyService.Get<IBLEService>();
 
         // Waits until the page shown is of type T and returns it.
         public static T WaitForPage<T>() where T : Page

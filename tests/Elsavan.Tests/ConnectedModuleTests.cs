@@ -15,6 +15,7 @@ using FreshMvvm;
 using Xamarin.Forms;
 using Xamarin.Forms.Headless;
 using Xunit;
+using static Elsavan.Tests.AppHost;
 
 namespace Elsavan.Tests
 {
@@ -31,11 +32,7 @@ namespace Elsavan.Tests
         static void Press(Element root, string text) => HeadlessPlatform.Invoke(() =>
             HeadlessPlatform.Find<Button>(root).First(b => b.Text == text).SendClicked());
 
-        static T Model<T>(Page page) => HeadlessPlatform.Invoke(() => (T)page.BindingContext);
-
         static List<string> Texts(Element element) => HeadlessPlatform.Invoke(() => HeadlessPlatform.Texts(element).ToList());
-
-        static void Until(Func<bool> condition, string what) => Assert.True(HeadlessPlatform.WaitUntil(condition, AppHost.Timeout), what);
 
         static HeadlessDialog Dialog(string title)
         {
@@ -53,18 +50,12 @@ namespace Elsavan.Tests
         // Main menu -> Find my device -> VVM_4A1 -> the connected module page.
         static ConnectedModulePage Connect()
         {
-            AppHost.StartServer();
-            AppHost.StartApp();
-            var start = AppHost.WaitForPage<VesselAuthenticationPage>();
-            HeadlessPlatform.Invoke(() => ((FreshBasePageModel)start.BindingContext).CoreMethods.SwitchOutRootNavigation("MainMasterDetail"));
-            Run(AppHost.WaitForPage<ScanHomePage>(), "FindMyDeviceCommand");
+            Run(StartAtMainMenu(), "FindMyDeviceCommand");
             var scan = AppHost.WaitForPage<ScanPage>();
             Until(() => Model<ScanPageModel>(scan).CalistoDevices.Any(d => d.SerialNumber == "VVM_4A1"), "module listed");
             Select(scan, d => ((CalistoDevice)d).SerialNumber == "VVM_4A1");
             return AppHost.WaitForPage<ConnectedModulePage>();
         }
-
-        static IBLEService Ble => DependencyService.Get<IBLEService>();
 
         static void Disconnected() => Until(() => !Ble.IsModuleConnected, "module disconnected");
 

@@ -15,6 +15,7 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Headless;
 using Xunit;
+using static Elsavan.Tests.AppHost;
 using Application = Xamarin.Forms.Application;
 
 namespace Elsavan.Tests
@@ -26,18 +27,6 @@ namespace Elsavan.Tests
 
         private static MasterDetailPage Main => App.MainMasterDetailNavigationContainer;
         private static T Get<T>() where T : class => FreshIOC.Container.Resolve<T>();
-        private static void Until(Func<bool> condition, string what = null) => Assert.True(HeadlessPlatform.WaitUntil(condition, AppHost.Timeout), what);
-        private static IBLEService Ble => DependencyService.Get<IBLEService>();
-
-        // Starts the app and, behind the licence check, goes to the main menu as a valid start does.
-        private static ScanHomePage GoToMainMenu()
-        {
-            AppHost.StartServer();
-            AppHost.StartApp();
-            var registration = AppHost.WaitForPage<VesselAuthenticationPage>();
-            HeadlessPlatform.Invoke(() => ((FreshBasePageModel)registration.BindingContext).CoreMethods.SwitchOutRootNavigation("MainMasterDetail"));
-            return AppHost.WaitForPage<ScanHomePage>();
-        }
 
         private static void Run(Page page, string command, object parameter = null) => HeadlessPlatform.Invoke(() =>
             ((ICommand)page.BindingContext.GetType().GetProperty(command).GetValue(page.BindingContext)).Execute(parameter));
@@ -75,7 +64,7 @@ namespace Elsavan.Tests
         [Fact]
         public void EachMainMenuEntryShowsItsPageAndClosesTheMenu_EachPageMenuButtonOpensIt()
         {
-            Page page = GoToMainMenu();
+            Page page = StartAtMainMenu();
             foreach (var (entry, type) in new[] { (1, typeof(MobileDeviceSavedWiFiNetworksPage)), (2, typeof(SettingsPage)), (3, typeof(AboutPage)), (0, typeof(ScanHomePage)) })
             {
                 Run(page, "HamburgerMenuCommand");
@@ -89,7 +78,7 @@ namespace Elsavan.Tests
         [Fact]
         public async Task SavedNetworksListsThisUsersAndDealersNetworks_DeleteAsksThenRemoves_MovingStoresTheOrder()
         {
-            GoToMainMenu();
+            StartAtMainMenu();
             Get<IPropertyManager>().SetProperty("CloudUserID", "user-1");
             Get<ILicenseClientService>().License.DealerNumber = "D-1";
             var repo = Get<IDatabaseRepository<WiFiNetwork>>();
@@ -113,7 +102,7 @@ namespace Elsavan.Tests
         [Fact]
         public void SettingsUnitsActionSheetStoresTheChoiceAndTheRowShowsIt_CancelChangesNothing()
         {
-            GoToMainMenu();
+            StartAtMainMenu();
             var page = ChooseInMenu<SettingsPage>(2);
             var settings = Get<IUserSettings>();
             foreach (var (option, stored) in new[] { ("Metric", UnitsOfMeasure.Metric), ("Cancel", UnitsOfMeasure.Metric), ("Imperial (US)", UnitsOfMeasure.Imperial) })
@@ -130,7 +119,7 @@ namespace Elsavan.Tests
         [Fact]
         public void LanguageActionSheetStoresTheCultureAppliesItAndRebuildsTheMainPages()
         {
-            GoToMainMenu();
+            StartAtMainMenu();
             var page = ChooseInMenu<SettingsPage>(2);
             var main = Main;
             try
@@ -155,7 +144,7 @@ namespace Elsavan.Tests
         [Fact]
         public async Task ThemeSwitchAppliesAndStoresAtOnce_DoneReturnsWhetherItChanged_StoredThemeAppliedAtNextStart()
         {
-            GoToMainMenu();
+            StartAtMainMenu();
             var settings = ChooseInMenu<SettingsPage>(2);
             try
             {
@@ -189,7 +178,7 @@ namespace Elsavan.Tests
         [Fact]
         public void AboutShowsTheVersion_LinksOpenLocalizedAddresses_LicenceInfoOpensTheLicencePage()
         {
-            GoToMainMenu();
+            StartAtMainMenu();
             var page = ChooseInMenu<AboutPage>(3);
             Assert.Contains(Get<ICloudService>().AppVersion, HeadlessPlatform.Invoke(() => HeadlessPlatform.Texts(page)));
             var settings = Get<IUserSettings>();
@@ -206,7 +195,7 @@ namespace Elsavan.Tests
         [Fact]
         public async Task UserAccountLogOutDeletesDealerAndVesselRecordsAndShowsVesselRegistration()
         {
-            GoToMainMenu();
+            StartAtMainMenu();
             await Get<IDatabaseRepository<DealerRegistration>>().Save(new DealerRegistration { Id = Guid.NewGuid() });
             await Get<IDatabaseRepository<VesselAuthentication>>().Save(new VesselAuthentication { Id = Guid.NewGuid() });
             var scan = (FreshBasePageModel)HeadlessPlatform.Invoke(() => HeadlessPlatform.CurrentPage.BindingContext);
@@ -220,7 +209,7 @@ namespace Elsavan.Tests
         [Fact]
         public async Task MenuLogOutAsks_CancelChangesNothing_ConfirmDisconnectsLogsOutOfTheCloudAndShowsVesselRegistration()
         {
-            GoToMainMenu();
+            StartAtMainMenu();
             Get<IPropertyManager>().SetProperty("CloudUserID", "user-1");
             Get<ILicenseClientService>().License.DealerNumber = "D-1";
             Select(Main.Master, 4);
@@ -245,7 +234,7 @@ namespace Elsavan.Tests
         [Fact]
         public async Task BackAtARootPageAsksToExit_NoKeepsTheApp_YesDisconnectsAndSendsTheAppToTheBackground()
         {
-            GoToMainMenu();
+            StartAtMainMenu();
             try
             {
                 Assert.True(HeadlessPlatform.PressBack());

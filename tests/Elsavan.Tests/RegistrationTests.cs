@@ -13,6 +13,7 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Headless;
 using Xunit;
+using static Elsavan.Tests.AppHost;
 
 namespace Elsavan.Tests
 {
@@ -94,9 +95,7 @@ namespace Elsavan.Tests
                 { DealerName = "Harbour Marine", Address1 = "1 Quay Street", City = "Fond du Lac", State = "WI", Zip = "54935" });
             });
             // The check stays in force: the app starts on vessel registration; the test goes on behind it.
-            AppHost.StartApp();
-            var registration = AppHost.WaitForPage<VesselAuthenticationPage>();
-            HeadlessPlatform.Invoke(() => ((BasePageModel)registration.BindingContext).CoreMethods.SwitchOutRootNavigation("MainMasterDetail"));
+            StartAtMainMenu();
             HeadlessPlatform.Invoke(() =>
             {
                 App.MainMasterDetailNavigationContainer.IsPresented = true;

@@ -17,6 +17,7 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Headless;
 using Xunit;
+using static Elsavan.Tests.AppHost;
 
 namespace Elsavan.Tests
 {
@@ -28,20 +29,12 @@ namespace Elsavan.Tests
         // The phone would crash on an exception that reaches the main thread.
         public void Dispose() => Assert.Empty(HeadlessPlatform.Errors);
 
-        static void Until(Func<bool> condition, string what = null) => Assert.True(HeadlessPlatform.WaitUntil(condition, AppHost.Timeout), what);
-
-        static T Model<T>(Page page) => HeadlessPlatform.Invoke(() => (T)page.BindingContext);
-
         static string[] Texts(Element e) => HeadlessPlatform.Invoke(() => HeadlessPlatform.Texts(e).ToArray());
 
         // Main menu behind the licence check, then Find my device.
         static ScanPage OpenScanPage(Func<Task> arrange = null)
         {
-            AppHost.StartServer();
-            AppHost.StartApp();
-            var registration = AppHost.WaitForPage<VesselAuthenticationPage>();
-            HeadlessPlatform.Invoke(() => ((FreshBasePageModel)registration.BindingContext).CoreMethods.SwitchOutRootNavigation("MainMasterDetail"));
-            var home = AppHost.WaitForPage<ScanHomePage>();
+            var home = StartAtMainMenu();
             arrange?.Invoke().Wait();
             HeadlessPlatform.Invoke(() => HeadlessPlatform.Find<Button>(home).Single(b => b.Text == "Find my device").SendClicked());
             return AppHost.WaitForPage<ScanPage>();
@@ -61,8 +54,6 @@ namespace Elsavan.Tests
 
         static void PressInPopup(string text) => HeadlessPlatform.Invoke(() =>
             HeadlessPlatform.Find<Button>(HeadlessPlatform.Popups.Last()).Single(b => b.Text == text).SendClicked());
-
-        static IBLEService Ble => DependencyService.Get<IBLEService>();
 
         // Chooses the module in the scan page's list; returns the statuses and progress that the
         // communication popup (bound to the page model) shows while it is open.
