@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -20,10 +21,7 @@ namespace Elsavan.Tests
         static IElsavanDatabaseConnection Connection()
         {
             HeadlessPlatform.Init();
-            var connection = ElsavanDatabaseConnection.Current();
-            // The connection starts creating its tables without waiting for them.
-            connection.Connection.CreateTablesAsync<WiFiNetwork, Property>().Wait();
-            return connection;
+            return ElsavanDatabaseConnection.Current();
         }
 
         [Fact]
@@ -52,8 +50,11 @@ namespace Elsavan.Tests
         public void LicenceStorageSavesAndLoadsALicenceThroughThePropertyManager_AndClears()
         {
             var storage = new LicenseStorageService(new SystemLog_Android(), PropertyManager.Current(Connection()));
+            var culture = CultureInfo.CurrentCulture;
             try
             {
+                // A day-first culture writes and reads the same dates.
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
                 storage.Save(new License
                 {
                     DealerNumber = "12345", LicenseKey = "AAAAA-BBBBB", ActivationKey = "ACT", HardwareId = "HW",
@@ -70,6 +71,7 @@ namespace Elsavan.Tests
             }
             finally
             {
+                CultureInfo.CurrentCulture = culture;
                 storage.Clear();
             }
             var cleared = storage.Load();

@@ -27,8 +27,8 @@ namespace Elsavan.Database
 		}
 
 		/// <summary>
-		/// Table creation starts in the constructor and is not awaited there; callers using
-		/// Connection right away may run before the tables exist.
+		/// Table creation starts in the constructor; Connection waits for it, so no use of the
+		/// connection runs before the tables exist.
 		/// </summary>
 		private Task Initialization { get; set; }
 
@@ -78,12 +78,12 @@ namespace Elsavan.Database
 				typeof(DealerRegistration),
 				typeof(VesselAuthentication),
 				typeof(CalistoDevice),
-				typeof(Property));
+				typeof(Property)).ConfigureAwait(false);
 		}
 
 		public SQLiteAsyncConnection Connection
 		{
-			get { return _database; }
+			get { Initialization.GetAwaiter().GetResult(); return _database; }
 		}
 	}
 }

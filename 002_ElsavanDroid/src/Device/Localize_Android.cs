@@ -17,16 +17,8 @@ namespace Elsavan.Droid.Device
     {
         public CultureInfo GetCurrentCultureInfo()
         {
-            string netLanguage = null;
-            try
-            {
-                netLanguage = FreshMvvm.FreshIOC.Container.Resolve<Elsavan.Core.Contracts.IPropertyManager>().GetProperty("LanguageKey");
-            }
-            catch (System.Exception)
-            {
-                // On the first start the Property table may not be made yet: nothing is chosen.
-            }
-            netLanguage = netLanguage ?? Java.Util.Locale.Default.ToString().Replace('_', '-');
+            string netLanguage = FreshMvvm.FreshIOC.Container.Resolve<Elsavan.Core.Contracts.IPropertyManager>().GetProperty("LanguageKey")
+                ?? Java.Util.Locale.Default.ToString().Replace('_', '-');
             try
             {
                 return new CultureInfo(netLanguage);

@@ -2,6 +2,7 @@ using Elsavan.Core.Contracts;
 using Elsavan.Core.Models.License;
 using Elsavan.Utility.SystemLog;
 using System;
+using System.Globalization;
 
 namespace Elsavan.Core.Services.License
 {
@@ -63,17 +64,17 @@ namespace Elsavan.Core.Services.License
                 _helper.SetProperty(_licenseKeyKey, license.LicenseKey);
                 _helper.SetProperty(_activationKeyKey, license.ActivationKey);
                 _helper.SetProperty(_hardwareIdKey, license.HardwareId);
-                // Dates are written as MM/dd/yyyy, which drops the time of day; a 23:59 expiration
-                // reads back as midnight of the same day.
-                _helper.SetProperty(_expirationDateKey, license.ExpirationDate.ToString("MM/dd/yyyy"));
-                _helper.SetProperty(_lastValidationDateKey, license.LastValidationDate.ToString("MM/dd/yyyy"));
+                // Dates are written as MM/dd/yyyy in the invariant culture, which drops the time of
+                // day; a 23:59 expiration reads back as midnight of the same day.
+                _helper.SetProperty(_expirationDateKey, license.ExpirationDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
+                _helper.SetProperty(_lastValidationDateKey, license.LastValidationDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
                 _helper.SetProperty(_extensionLengthKey, license.ExtensionLength.ToString());
                 _helper.SetProperty(_validationIntervalKey, license.ValidationInterval.ToString());
                 // Status is stored as its integer value, so renumbering the enum would change the
                 // meaning of licenses already saved.
                 _helper.SetProperty(_statusKey, ((int)(license.Status)).ToString());
                 _helper.SetProperty(_usedExtensionKey, license.UsedExtension.ToString());
-                _helper.SetProperty(_extensionStartDateKey, license.ExtensionStartDate.ToString("MM/dd/yyyy"));
+                _helper.SetProperty(_extensionStartDateKey, license.ExtensionStartDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture));
             }
             catch (Exception)
             {
@@ -89,11 +90,10 @@ namespace Elsavan.Core.Services.License
                 var licenseKey = _helper.GetProperty(_licenseKeyKey);
                 var activationKey = _helper.GetProperty(_activationKeyKey);
                 var hardwareId = _helper.GetProperty(_hardwareIdKey);
-                // A missing key gives DateTime.MinValue, but DateTime.Parse uses the current
-                // culture, so an MM/dd/yyyy string can fail or swap day and month under a
-                // day-first culture.
-                var expirationDate = _helper.GetProperty(_expirationDateKey) != null ? DateTime.Parse(_helper.GetProperty(_expirationDateKey)) : new DateTime();
-                var validationDate = _helper.GetProperty(_lastValidationDateKey) != null ? DateTime.Parse(_helper.GetProperty(_lastValidationDateKey)) : new DateTime();
+                // A missing key gives DateTime.MinValue; dates are read in the invariant culture
+                // they are written in, whatever the current one.
+                var expirationDate = _helper.GetProperty(_expirationDateKey) != null ? DateTime.Parse(_helper.GetProperty(_expirationDateKey), CultureInfo.InvariantCulture) : new DateTime();
+                var validationDate = _helper.GetProperty(_lastValidationDateKey) != null ? DateTime.Parse(_helper.GetProperty(_lastValidationDateKey), CultureInfo.InvariantCulture) : new DateTime();
                 var extensionLength = _helper.GetProperty(_extensionLengthKey) != null ? int.Parse(_helper.GetProperty(_extensionLengthKey)) : 0;
                 var validationInterval = _helper.GetProperty(_validationIntervalKey) != null ? int.Parse(_helper.GetProperty(_validationIntervalKey)) : 0;
                 // A device with no stored status reads as NotRegistered rather than throwing.
@@ -101,7 +101,7 @@ namespace Elsavan.Core.Services.License
                 var usedExtension = _helper.GetProperty(_usedExtensionKey) != null ? bool.Parse(_helper.GetProperty(_usedExtensionKey)) : false;
                 // Any parse failure in this block reaches the catch below and is rethrown, so one
                 // corrupt value makes the whole license unreadable.
-                var extensionStartDate = _helper.GetProperty(_extensionStartDateKey) != null ? DateTime.Parse(_helper.GetProperty(_extensionStartDateKey)) : default;
+                var extensionStartDate = _helper.GetProperty(_extensionStartDateKey) != null ? DateTime.Parse(_helper.GetProperty(_extensionStartDateKey), CultureInfo.InvariantCulture) : default;
 
                 return new Models.License.License()
                 {
