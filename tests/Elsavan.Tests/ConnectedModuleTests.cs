@@ -166,7 +166,7 @@ namespace Elsavan.Tests
         }
 
         [Fact]
-        public void ManageWiFiShowsTheSavedNetwork_EditOpensTheModuleWiFiPage_DeleteAsksThenDisconnectsAndDeletes()
+        public void ManageWiFiShowsTheSavedNetwork_EditOpensTheModuleWiFiPage_EditJoinsAnotherNetwork_DeleteAsksThenDisconnectsAndDeletes()
         {
             var page = Connect();
             Run(page, "ManageWiFiCommand");
@@ -185,11 +185,23 @@ namespace Elsavan.Tests
             MessagingCenter.Subscribe<IWiFiService, Tuple<bool, int>>(status, WiFiMessaging.ConnectionStatus, (s, st) => { lock (status) status.Add(st.Item1); });
             try
             {
+                // Edit while on Wi-Fi: the module leaves HarbourOffice and joins the network chosen.
+                Run(manage, "EditCommand");
+                edit = AppHost.WaitForPage<SelectCalistoModuleWiFiPage>();
+                Until(() => Model<SelectCalistoModuleWiFiPageModel>(edit).WiFiNetworks.Any(n => n.Ssid == "Chandlery"), "Chandlery listed");
+                Select(edit, n => ((WiFiNetwork)n).Ssid == "Chandlery");
+                ScanConnectTests.EnterAndConnect("fender-9");
+                Assert.Contains("Chandlery", Texts(AppHost.WaitForPage<ConnectedModulePage>()));
+
+                Run(Shown, "ManageWiFiCommand");
+                manage = AppHost.WaitForPage<ModuleWiFiManagementPage>();
+                model = Model<ModuleWiFiManagementPageModel>(manage);
+                Until(() => model.Ssid == "Chandlery", "edited network shown");
                 Run(manage, "DeleteCommand");
                 var ask = Dialog("Delete network");
-                Assert.Equal("Are you sure you want to delete the network HarbourOffice?", ask.Message);
+                Assert.Equal("Are you sure you want to delete the network Chandlery?", ask.Message);
                 ask.Answer(false);
-                Assert.Equal("HarbourOffice", model.Ssid);
+                Assert.Equal("Chandlery", model.Ssid);
                 Run(manage, "DeleteCommand");
                 Dialog("Delete network").Answer(true);
                 Until(() => !model.IsLoading && model.Ssid == "No saved Wi-Fi network", "deleted");
@@ -209,6 +221,7 @@ namespace Elsavan.Tests
                 Until(() => { lock (status) return status.LastOrDefault(); }, "module back on its network");
                 MessagingCenter.Unsubscribe<IWiFiService, Tuple<bool, int>>(status, WiFiMessaging.ConnectionStatus);
                 Leave();
+                ScanConnectTests.ForgetWiFi("A0:B1:C2:00:00:05").Wait();
             }
         }
 

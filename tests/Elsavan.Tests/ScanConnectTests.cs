@@ -81,7 +81,7 @@ namespace Elsavan.Tests
         }
 
         // Types into the top popup's entries, in order, and presses Connect; returns what it showed.
-        static string EnterAndConnect(params string[] texts)
+        internal static string EnterAndConnect(params string[] texts)
         {
             Until(() => HeadlessPlatform.Popups.LastOrDefault() is EnterWiFiPasswordPopupPage || HeadlessPlatform.Popups.LastOrDefault() is EnterWiFiNetworkManuallyPopupPage, "Wi-Fi popup");
             return HeadlessPlatform.Invoke(() =>
@@ -115,7 +115,7 @@ namespace Elsavan.Tests
 
         // Leaves VVM_7C3 as the data file has it (not on Wi-Fi, nothing saved) and the phone
         // without these networks.
-        static async Task ForgetWiFi(params string[] bssids)
+        internal static async Task ForgetWiFi(params string[] bssids)
         {
             if (Ble.IsModuleConnected && Ble.GetConnectedDeviceInfo()?.Name == "VVM_7C3")
             {

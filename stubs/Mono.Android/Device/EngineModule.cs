@@ -248,6 +248,9 @@ namespace Android.Bluetooth.Simulated
                         Passphrase = Encoding.ASCII.GetString(value, 43, Math.Min((int)value[107], 64))
                     };
                     _data.SavedAccessPoints = _data.SavedAccessPoints.Where(a => a.Index != ap.Index).Concat(new[] { ap }).ToList();
+                    // Saved over the slot it is joined through, the module leaves that network and joins anew.
+                    if (ap.AutoConnect && _data.ConnectedIndex == ap.Index)
+                        _data.ConnectedIndex = null;
                     if (ap.AutoConnect && _data.ConnectedIndex == null && _data.Networks.Any(n => !n.Hidden && n.Ssid == ap.Ssid))
                         Later(async t => { await Task.Delay(1000, t); Join(ap.Index); }, CancellationToken.None);
                     break;
