@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Elsavan.Core.Contracts;
+using Elsavan.Core.Models.Bluetooth;
 using Elsavan.Core.Services.Cloud;
 using Elsavan.Pages;
 using FreshMvvm;
@@ -108,6 +109,29 @@ namespace Elsavan.Tests
         public static T Model<T>(Page page) => HeadlessPlatform.Invoke(() => (T)page.BindingContext);
 
         public static IBLEService Ble => DependencyService.Get<IBLEService>();
+
+        // Runs the action and waits until the disconnect it starts has finished: the app publishes
+        // DISCONNECTED once it has closed the GATT connection. The link's own DISCONNECTED, which
+        // may come first, is reported on the simulated connection's thread ("Gatt <address>").
+        public static void UntilDisconnectFinished(Action action)
+        {
+            var finished = new ManualResetEventSlim();
+            var me = new object();
+            MessagingCenter.Subscribe<IBLEService, string>(me, BLEConstants.BLE_STATE_CHANGED, (s, state) =>
+            {
+                if (state == "DISCONNECTED" && Thread.CurrentThread.Name?.StartsWith("Gatt ") != true)
+                    finished.Set();
+            });
+            try
+            {
+                action();
+                Assert.True(finished.Wait(Timeout), "disconnect finished");
+            }
+            finally
+            {
+                MessagingCenter.Unsubscribe<IBLEService, string>(me, BLEConstants.BLE_STATE_CHANGED);
+            }
+        }
 
         // Waits until the page shown is of type T and returns it.
         public static T WaitForPage<T>() where T : Page

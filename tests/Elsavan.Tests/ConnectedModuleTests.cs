@@ -207,12 +207,18 @@ namespace Elsavan.Tests
                 Until(() => !model.IsLoading && model.Ssid == "No saved Wi-Fi network", "deleted");
                 lock (status)
                     Assert.False(status.Last());
+                // The module reports its saved access points in index order: once one saved at
+                // index 1 is reported, nothing at index 0 came before it.
+                var wifi = DependencyService.Get<IWiFiService>();
                 var saved = new List<AccessPoint>();
                 MessagingCenter.Subscribe<IWiFiService, AccessPoint>(saved, WiFiMessaging.ReadResponse, (s, ap) => { lock (saved) saved.Add(ap); });
-                DependencyService.Get<IWiFiService>().ReadAccessPoints();
-                System.Threading.Thread.Sleep(1000);
+                wifi.SaveAccessPoint(new AccessPoint { Index = 1, SSID = "Marina Guest", Passphrase = "", Security = WiFiSecurity.Open, AutoConnect = false });
+                wifi.ReadAccessPoints();
+                Until(() => { lock (saved) return saved.Count > 0; }, "saved access points read");
                 MessagingCenter.Unsubscribe<IWiFiService, AccessPoint>(saved, WiFiMessaging.ReadResponse);
-                Assert.Empty(saved);
+                lock (saved)
+                    Assert.Equal(new[] { 1 }, saved.Select(ap => ap.Index));
+                wifi.DeleteAccessPoint(1);
             }
             finally
             {

@@ -5,6 +5,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Elsavan.Core.Contracts;
+using Elsavan.Core.Models.Bluetooth;
+using Elsavan.Core.Models.Bluetooth.WiFi;
 using Elsavan.Core.Services;
 using Elsavan.Core.Services.Bluetooth;
 using Elsavan.Database;
@@ -119,9 +121,18 @@ namespace Elsavan.Tests
         {
             if (Ble.IsModuleConnected && Ble.GetConnectedDeviceInfo()?.Name == "VVM_7C3")
             {
+                // The module has taken both writes when the app reports the second one written.
+                var deleted = new TaskCompletionSource<bool>();
+                var me = new object();
+                MessagingCenter.Subscribe<IBLEDeviceService, BLECharacteristicData>(me, BLEDeviceConstants.BLE_CHARACTERISTIC_WRITE, (s, data) =>
+                {
+                    if (string.Equals(data.UUID, WiFiServiceCharacteristic.DeleteSavedAP, StringComparison.OrdinalIgnoreCase))
+                        deleted.TrySetResult(true);
+                });
                 WiFi.DisconnectControlPoint();
                 WiFi.DeleteAllAccessPoint();
-                await Task.Delay(500);
+                Assert.True(deleted.Task.Wait(AppHost.Timeout), "saved access points deleted");
+                MessagingCenter.Unsubscribe<IBLEDeviceService, BLECharacteristicData>(me, BLEDeviceConstants.BLE_CHARACTERISTIC_WRITE);
             }
             await Ble.Disconnect(false);
             foreach (var network in (await Get<IDatabaseRepository<WiFiNetwork>>().GetItems()).Where(n => bssids.Contains(n.BSSID)))
@@ -164,10 +175,16 @@ namespace Elsavan.Tests
 
                 Radio.IsEnabled = true;
                 CrossPermissions.Current.Status = Plugin.Permissions.Abstractions.PermissionStatus.Denied;
+                var states = new List<string>();
+                MessagingCenter.Subscribe<IBLEService, string>(states, BLEConstants.BLE_STATE_CHANGED, (s, state) => { lock (states) states.Add(state); });
                 PullToRefresh(page);
                 Until(() => HeadlessPlatform.Popups.Count == 1, "permission popup");
                 Assert.Equal(new[] { "Location", "Permission denied", "Settings", "OK" }, Popup());
-                Thread.Sleep(1000);
+                // The refresh has ended (a scan would have started before it did) with no scan.
+                Until(() => !Model<ScanPageModel>(page).IsPullToRefreshing, "refresh ended");
+                MessagingCenter.Unsubscribe<IBLEService, string>(states, BLEConstants.BLE_STATE_CHANGED);
+                lock (states)
+                    Assert.DoesNotContain("SCANNING", states);
                 Assert.Empty(Modules(page));
                 PressInPopup("OK");
             }
@@ -354,18 +371,15 @@ namespace Elsavan.Tests
                 var page = OpenScanPage();
                 Choose(page, "TortaTro CONNECT 4A1");
                 var listed = HeadlessPlatform.Invoke(() => Model<ScanPageModel>(page).CalistoDevices[0]);
-                PressInPopup("Cancel");
+                UntilDisconnectFinished(() => PressInPopup("Cancel"));
                 Until(() => HeadlessPlatform.Popups.Count == 0, "popup closed");
                 Until(() => Modules(page).Length == 3 && Model<ScanPageModel>(page).CalistoDevices[0] != listed, "scanning again");
-                Thread.Sleep(1000);
                 Assert.False(Ble.IsModuleConnected);
 
                 Choose(page, "TortaTro CONNECT 7C3");
-                Tap(AppHost.WaitForPage<SelectCalistoModuleWiFiPage>(), "Back");
-                Assert.Same(page, AppHost.WaitForPage<ScanPage>());
                 // The scan page drops the module's link as it reappears; the user chooses again after that.
-                Until(() => !Ble.IsModuleConnected);
-                Thread.Sleep(1000);
+                UntilDisconnectFinished(() => Tap(AppHost.WaitForPage<SelectCalistoModuleWiFiPage>(), "Back"));
+                Assert.Same(page, AppHost.WaitForPage<ScanPage>());
                 Choose(page, "TortaTro CONNECT 7C3");
                 Tap(AppHost.WaitForPage<SelectCalistoModuleWiFiPage>(), "Exit");
                 AppHost.WaitForPage<ScanHomePage>();
