@@ -16,12 +16,12 @@ namespace Elsavan.Utility
 
         public static async Task PushPopupPageModel<T, TPopupPage>(this FreshBasePageModel sender, object data = null, bool animate = true) where T : FreshBasePageModel where TPopupPage : PopupPage
         {
-            // Only the page model's PreviousPageModel is set here; the resolved popup page is
-            // pushed without being bound to this page model, and data is not passed to it.
+            // The resolved popup page is bound to the page model, which is initialised with data.
             var nextPageModel = FreshIOC.Container.Resolve<T>();
             var popupPage = FreshIOC.Container.Resolve<TPopupPage>();
 
             nextPageModel.PreviousPageModel = sender;
+            FreshPageModelResolver.BindingPageModel(data, popupPage, nextPageModel);
             await PopupNavigation.Instance.PushAsync(popupPage, animate);
         }
 

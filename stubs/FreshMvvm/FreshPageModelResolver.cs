@@ -1,5 +1,6 @@
 // Stand-in for FreshMvvm's FreshPageModelResolver: finds the page of a page model by name
-// (Elsavan.PageModels.XPageModel -> Elsavan.Pages.XPage, in the page model's assembly) and binds them.
+// (Elsavan.PageModels.XPageModel -> Elsavan.Pages.XPage, in the page model's assembly) and binds them,
+// or binds a page the caller already has.
 using System;
 using Xamarin.Forms;
 
@@ -23,8 +24,11 @@ namespace FreshMvvm
             var pageName = modelType.FullName.Replace("PageModel", "Page");
             var pageType = modelType.Assembly.GetType(pageName)
                 ?? throw new InvalidOperationException("No page " + pageName + " for " + modelType.FullName);
-            var page = (Page)FreshIOC.Container.Resolve(pageType);
+            return BindingPageModel(data, (Page)FreshIOC.Container.Resolve(pageType), pageModel);
+        }
 
+        public static Page BindingPageModel(object data, Page page, FreshBasePageModel pageModel)
+        {
             pageModel.WirePage(page);
             pageModel.CoreMethods = new PageModelCoreMethods(page, pageModel);
             pageModel.Init(data);

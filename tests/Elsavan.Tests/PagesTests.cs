@@ -4,8 +4,11 @@ using System.Linq;
 using Elsavan.Database.Models;
 using Elsavan.Models;
 using Elsavan.PageModels;
+using Elsavan.Pages;
+using Elsavan.Utility;
 using FreshMvvm;
 using Mercury.Licensing.Infrastructure.Models;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Headless;
 using Xamarin.Forms.Internals;
@@ -67,6 +70,14 @@ namespace Elsavan.Tests
                 Log.Listeners.Remove(log);
             }
             Assert.Empty(log.Failures);
+
+            // A popup pushed with its page type is bound to its page model, initialised with the data.
+            var sender = HeadlessPlatform.Invoke(() => FreshIOC.Container.Resolve<ScanPageModel>());
+            var options = new EnterWiFiPasswordPopupPageOptions { WiFiNetwork = network };
+            HeadlessPlatform.InvokeAsync(() => sender.PushPopupPageModel<EnterWiFiPasswordPopupPageModel, EnterWiFiPasswordPopupPage>(options)).Wait();
+            var popup = HeadlessPlatform.Popups.Single();
+            HeadlessPlatform.InvokeAsync(() => PopupNavigation.Instance.PopAsync()).Wait();
+            Assert.Equal("Marina", Assert.IsType<EnterWiFiPasswordPopupPageModel>(popup.BindingContext).WiFiNetworkSsid);
         }
     }
 }
