@@ -70,7 +70,22 @@ namespace Elsavan.Tests
 
                 await Ble.Disconnect(false);
                 Assert.Equal("DISCONNECTED", rec.States.Items.Last());
-                Assert.False(Ble.IsModuleConnected);
+                Assert.False(Ble.IsModuleConnected || Ble.IsVvmModule);
+
+                // With no cloud service in the profile, the cloud service's Setup still completes.
+                var services = DependencyService.Get<IDeviceDataService>().GetGattProfile().Service;
+                var cloud = services.Single(s => s.Name == "Cloud Service");
+                var index = services.IndexOf(cloud);
+                services.Remove(cloud);
+                try
+                {
+                    await new ModuleCloudService().Setup();
+                }
+                finally
+                {
+                    services.Insert(index, cloud);
+                }
+                Assert.Equal(2, rec.SetupsComplete.Count);
             }
         }
 

@@ -41,9 +41,8 @@ namespace Elsavan.Core.Services.Bluetooth
         {
             get
             {
-                // This throws if no device is connected, because GetConnectedBLEDevice can return
-                // null (see GetConnectedDeviceInfo).
-                return _BLEDeviceService.GetConnectedBLEDevice().Name.StartsWith(_devicePrefix);
+                // False when no device is connected, as GetConnectedBLEDevice then returns null.
+                return _BLEDeviceService.GetConnectedBLEDevice()?.Name.StartsWith(_devicePrefix) == true;
             }
         }
 

@@ -46,10 +46,13 @@ namespace Elsavan.Core.Services.Bluetooth
             _initialized = false;
 
             InitializeService();
-            // Registration runs even when the lookup found nothing, so the service info
-            // dereferenced here can be null.
-            RegisterWithBroker();
-            await ConfigureCharacteristicNotification();
+            // Registration and notifications need the service info, so they run only when the
+            // lookup found the service.
+            if (_initialized)
+            {
+                RegisterWithBroker();
+                await ConfigureCharacteristicNotification();
+            }
             
 
             MessagingCenter.Send<IModuleCloudService>(this, "ModuleCloudService Setup Complete");
