@@ -57,6 +57,10 @@ namespace Elsavan.Tests
             return AppHost.WaitForPage<ConnectedModulePage>();
         }
 
+        static bool WebConfigurationListens => HeadlessPlatform.Invoke(() => (typeof(Xamarin.Essentials.Connectivity)
+            .GetField("ConnectivityChanged", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) as Delegate)?
+            .GetInvocationList().Any(d => d.Target is WebChatBotConfigurationPageModel) == true);
+
         static void Disconnected() => Until(() => !Ble.IsModuleConnected, "module disconnected");
 
         // The app's pages go (dropping their module subscriptions) and the module is let go.
@@ -252,8 +256,12 @@ namespace Elsavan.Tests
             var url = ((UrlWebViewSource)Model<WebChatBotConfigurationPageModel>(web).WebViewSource).Url;
             Assert.StartsWith("https://chatbot-host.example/?id=gauges&", url);
             Assert.EndsWith("&config=VVM_4A1", url);
+            Assert.Contains("&dealer=App+Not+Registered&", url);
+            Assert.True(WebConfigurationListens);
             Run(web, "BackCommand");
             AppHost.WaitForPage<ConfigurationSelectionPage>();
+            // The closed page no longer listens for connectivity changes.
+            Assert.False(WebConfigurationListens);
 
             Select(configure, t => ((ConfigTask)t).Name == "Alerts");
             Run(AppHost.WaitForPage<WebChatBotConfigurationPage>(), "ExitCommand");

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Xamarin.Forms;
@@ -75,7 +76,7 @@ namespace Elsavan.PageModels
         /// <summary>
         /// Formatted month first, for example 03/07/2024 for 7 March 2024.
         /// </summary>
-        public string ValidationDate => _license.LastValidationDate.ToString("MM/dd/yyyy");
+        public string ValidationDate => _license.LastValidationDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture);
 
         public string LicenseKey => _license.LicenseKey;
 
@@ -87,14 +88,21 @@ namespace Elsavan.PageModels
 
         /// <summary>
         /// Revalidates with the current dealer number and key; the returned licence replaces the
-        /// cached one, so only ValidationDate is refreshed.
+        /// cached one, so only ValidationDate is refreshed. A call that throws keeps the licence.
         /// </summary>
         private async Task ValidateLicense()
         {
             await PopupNavigation.Instance.PushAsync(new ModalActivityIndicator());
 
-            _license = await _licenseClientService.RegisterLicense(_license.DealerNumber, _license.LicenseKey);
-            RaisePropertyChanged(nameof(ValidationDate));
+            try
+            {
+                _license = await _licenseClientService.RegisterLicense(_license.DealerNumber, _license.LicenseKey);
+                RaisePropertyChanged(nameof(ValidationDate));
+            }
+            catch (Exception)
+            {
+                // The service has logged the failure; the licence shown is kept.
+            }
 
             await PopupNavigation.Instance.PopAsync();
         }

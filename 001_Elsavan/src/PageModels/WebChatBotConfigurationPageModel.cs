@@ -1,3 +1,5 @@
+using System;
+using System.Net;
 using System.Windows.Input;
 using Elsavan.Core.Contracts;
 using Elsavan.Utility.Globalization.Resx;
@@ -49,10 +51,19 @@ namespace Elsavan.PageModels
 				await CoreMethods.PopPageModel(false, true);
 				await CoreMethods.PopPageModel(false, true);
 			});
+		}
 
-			// Subscribed for as long as this instance lives; there is no matching unsubscribe
-			// here.
+		// Subscribed while the page is shown, so a closed page no longer handles the changes.
+		protected override void ViewIsAppearing(object sender, EventArgs e)
+		{
+			base.ViewIsAppearing(sender, e);
 			Connectivity.ConnectivityChanged += OnConnectivityChanged;
+		}
+
+		protected override void ViewIsDisappearing(object sender, EventArgs e)
+		{
+			base.ViewIsDisappearing(sender, e);
+			Connectivity.ConnectivityChanged -= OnConnectivityChanged;
 		}
 
 		private void OnConnectivityChanged(object sender, ConnectivityChangedEventArgs e)
@@ -75,9 +86,9 @@ namespace Elsavan.PageModels
 			// invalid cast.
 			var(moduleId, conversationId) = ((string,string))initData ;
 
-			// Values are inserted without URL encoding, and the theme is always "dark".
+			// Values are URL encoded, and the theme is always "dark".
 			var url =
-				$"https://chatbot-host.example/?id={conversationId}&locale={_locale}&theme={"Dark".ToLower()}&dealer={_dealer}&units={_unit}&config={moduleId}";
+				$"https://chatbot-host.example/?id={WebUtility.UrlEncode(conversationId)}&locale={WebUtility.UrlEncode(_locale)}&theme={"Dark".ToLower()}&dealer={WebUtility.UrlEncode(_dealer)}&units={WebUtility.UrlEncode(_unit)}&config={WebUtility.UrlEncode(moduleId)}";
 
 			WebViewSource = new UrlWebViewSource { Url = url };
 			
