@@ -227,6 +227,15 @@ namespace Elsavan
                     if (await FreshIOC.Container.Resolve<ILicenseClientService>().ReleaseLicense())
                     {
                         _isConnected = false;
+                        // As in DisconnectModule, the shared settings, about and saved-network
+                        // containers are moved out of the connected container.
+                        if (_connectedMasterDetail != null)
+                        {
+                            _connectedMasterDetail.Master = new ContentPage
+                            { Title = "  " };
+                            _connectedMasterDetail.Detail = new ContentPage
+                            { Title = "  " };
+                        }
                         if (_mainMasterDetail != null)
                         {
                             if (_scanNavigation != null)

@@ -1028,6 +1028,7 @@ namespace Elsavan.PageModels
                     _isAwaitingSavedWiFiReadResponse = true;
                     _savedWiFiReadResponseTimer = new SystemTimer(_savedWiFiReadResponseTimeout) { AutoReset = false };
                     _savedWiFiReadResponseTimer.Elapsed += SavedWiFiReadResponseTimerElapsed;
+                    _savedWiFiReadResponseTimer.Start();
                     MessagingCenter.Subscribe<IWiFiService, AccessPoint>(this, WiFiMessaging.ReadResponse, (sender, arg1) =>
                     {
                         OnSavedWiFiReadResponse(arg1, arg.Item2);
@@ -1040,6 +1041,7 @@ namespace Elsavan.PageModels
         void SavedWiFiReadResponseTimerElapsed(object sender, ElapsedEventArgs e)
         {
             _savedWiFiReadResponseTimer.Elapsed -= SavedWiFiReadResponseTimerElapsed;
+            MessagingCenter.Unsubscribe<IWiFiService, AccessPoint>(this, WiFiMessaging.ReadResponse);
 
             if (_isAwaitingSavedWiFiReadResponse)
             {

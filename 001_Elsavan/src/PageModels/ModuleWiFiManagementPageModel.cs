@@ -308,6 +308,7 @@ namespace Elsavan.PageModels
                 _systemLog.Info("ModuleWiFiManagementPageModel.OnConnectionStatusUpdate() - DisconnectModuleControlPoint successful");
                 IsLoading = false;
                 LoadingStatusText = "";
+                _numDisconnectRetryAttempts = 0;
                 // The list is read again, but the placeholder is set straight away so the deleted
                 // SSID is not shown meanwhile.
                 _wiFiService.ReadAccessPoints();
