@@ -7,6 +7,7 @@ using Elsavan.Core.Models.Bluetooth;
 using Elsavan.Core.Models.Bluetooth.Enum;
 using Elsavan.Core.Models.Bluetooth.WiFi;
 using Elsavan.Core.Services.Bluetooth;
+using Elsavan.Droid.BLE;
 using Xamarin.Forms;
 using Xamarin.Forms.Headless;
 using Xunit;
@@ -30,6 +31,8 @@ namespace Elsavan.Tests
         }
 
         static IWiFiService WiFi => DependencyService.Get<IWiFiService>();
+
+        static BLEService_Android Driver => (BLEService_Android)DependencyService.Get<IBLEDeviceService>();
 
         static void Until(Func<bool> condition) => Assert.True(HeadlessPlatform.WaitUntil(condition, TimeSpan.FromSeconds(20)));
 
@@ -141,6 +144,20 @@ namespace Elsavan.Tests
                 Assert.Equal(ModuleCloudState.UpdateComplete, rec.Cloud.Items.Last());
                 Assert.Contains("DISCONNECTED", rec.States.Items);
                 Assert.True(Ble.IsModuleConnected);
+                await Ble.Disconnect(false);
+            }
+        }
+
+        [Fact]
+        public async Task WatchdogKeepsTheLinkWhileTheModuleSendsItsSignalStrength()
+        {
+            using (var rec = await Connect(OnWiFi))
+            {
+                await Driver.StartWatchdog();
+                // A reading comes each second; had none come, the watchdog's third reconnect, a long one, would.
+                int readings = rec.Signal.Count;
+                Assert.True(HeadlessPlatform.WaitUntil(() => rec.Signal.Count > readings + 30, TimeSpan.FromSeconds(60)));
+                Assert.DoesNotContain("DISCONNECTING", rec.States.Items);
                 await Ble.Disconnect(false);
             }
         }

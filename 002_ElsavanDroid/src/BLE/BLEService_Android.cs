@@ -349,6 +349,7 @@ namespace Elsavan.Droid.BLE
             // The value is read when the callback runs and is sent to subscribers as
             // BLE_CHARACTERISTIC_CHANGED.
             data.Data = characteristic.GetValue();
+            _lastDataRecieved = DateTime.Now;
 
             MessagingCenter.Send<IBLEDeviceService, BLECharacteristicData>(this, BLEDeviceConstants.BLE_CHARACTERISTIC_CHANGED, data);
         }
