@@ -162,6 +162,25 @@ namespace Elsavan.Tests
             }
         }
 
+        [Fact]
+        public async Task AUserDisconnectStopsTheWatchdog()
+        {
+            using (var rec = await Connect(NotOnWiFi))
+            {
+                await Driver.StartWatchdog();
+                await Ble.Disconnect(false);
+                int states = rec.States.Count;
+                // Three scans outlast the watchdog's three reconnects, the last a long one.
+                for (int scans = 1; scans <= 3; scans++)
+                {
+                    await Ble.StartScanning();
+                    Until(() => rec.States.Items.Count(s => s == "TIMEOUT") == scans);
+                }
+                Assert.DoesNotContain("CONNECTING", rec.States.Items.Skip(states));
+                Assert.False(Ble.IsModuleConnected);
+            }
+        }
+
         class Seen<T>
         {
             readonly List<T> _items = new List<T>();

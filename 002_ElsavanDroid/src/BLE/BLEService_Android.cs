@@ -508,6 +508,7 @@ namespace Elsavan.Droid.BLE
                 }
                 else
                 {
+                    StopWatchdog();
                     UpdateBLEState(BLEStates.DISCONNECTED);
                 }
             }
