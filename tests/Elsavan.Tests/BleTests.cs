@@ -181,6 +181,24 @@ namespace Elsavan.Tests
             }
         }
 
+        [Fact]
+        public async Task ADisconnectWhileAConnectWaitsForTheRebootingModuleEndsThatConnect()
+        {
+            using (var rec = await Connect(NotOnWiFi))
+            {
+                DependencyService.Get<IModuleCloudService>().StartOTA();
+                Until(() => rec.States.Items.Contains("DISCONNECTED"));
+                Ble.ConnectToDevice(NotOnWiFi);
+                await Ble.Disconnect(false);
+                int states = rec.States.Count;
+                // The scan outlasts the reboot.
+                await Ble.StartScanning();
+                Until(() => rec.States.Items.Contains("TIMEOUT"));
+                Assert.DoesNotContain("CONNECTED", rec.States.Items.Skip(states));
+                Assert.False(Ble.IsModuleConnected);
+            }
+        }
+
         class Seen<T>
         {
             readonly List<T> _items = new List<T>();

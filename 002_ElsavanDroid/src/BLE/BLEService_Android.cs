@@ -569,8 +569,9 @@ namespace Elsavan.Droid.BLE
             }
 
             // autoConnect is true, so the platform connects whenever the device becomes available
-            // instead of failing straight away.
-            device.ConnectGatt(Android.App.Application.Context, true, _gattCallback);
+            // instead of failing straight away. The client of an earlier connect is closed first.
+            _targetGatt?.Close();
+            _targetGatt = device.ConnectGatt(Android.App.Application.Context, true, _gattCallback);
 
             // BONDED is only sent for a bonded device, and it is always followed by CONNECTING,
             // which becomes the resulting state.
