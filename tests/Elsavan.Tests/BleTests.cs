@@ -199,6 +199,20 @@ namespace Elsavan.Tests
             }
         }
 
+        [Fact]
+        public async Task EveryThirdReconnectIsALongOne()
+        {
+            using (var rec = await Connect(NotOnWiFi))
+            {
+                // The third is a long reconnect; the fourth and fifth are soft again.
+                for (int reconnects = 1; reconnects <= 5; reconnects++)
+                    await Driver.Reconnect();
+                Until(() => rec.SetupsComplete.Count == 2);
+                Assert.Single(rec.States.Items, "DISCONNECTING");
+                await Ble.Disconnect(false);
+            }
+        }
+
         class Seen<T>
         {
             readonly List<T> _items = new List<T>();

@@ -843,7 +843,7 @@ namespace Elsavan.Droid.BLE
 
         /// <summary>
         /// The first two calls each do a soft reconnect on the existing GATT object. The third call
-        /// resets the count and does a long reconnect first.
+        /// resets the count and does a long reconnect instead.
         /// </summary>
         public async Task Reconnect()
         {
@@ -854,6 +854,7 @@ namespace Elsavan.Droid.BLE
                 _softReconnectCount = 0;
                 _reconnecting = false;
                 await LongReconnect();
+                return;
             }
 
             if(_targetGatt != null)
