@@ -389,6 +389,71 @@ namespace Elsavan.Tests
             }
         }
 
+        [Fact]
+        public async Task CancelWhileTheModuleJoinsASavedNetwork_AnotherModuleChosenAtOnceGoesOnToItsWiFiPage()
+        {
+            const string dockside = "A0:B1:C2:00:00:03";
+            var saved = new WiFiNetwork { Id = Guid.NewGuid(), Ssid = "Dockside", BSSID = dockside, Security = Core.Models.Bluetooth.WiFi.WiFiSecurity.WPA_WPA2_PSK, PriorityIndex = 1 };
+            try
+            {
+                // Dockside is saved on the phone with a password the module is refused with.
+                var page = OpenScanPage(async () =>
+                {
+                    saved.UserId = Get<ICloudService>().UserId;
+                    saved.DealerNumber = Get<ILicenseClientService>().License.DealerNumber;
+                    await Get<IDatabaseRepository<WiFiNetwork>>().Save(saved);
+                    await SecureStorage.SetAsync(dockside, "wrong");
+                });
+                var shown = Choose(page, "TortaTro CONNECT 7C3");
+                Until(() => { lock (shown) return shown.Contains("Progress 5"); }, "joining Dockside");
+                var listed = HeadlessPlatform.Invoke(() => Model<ScanPageModel>(page).CalistoDevices[0]);
+                UntilDisconnectFinished(() => PressInPopup("Cancel"));
+                Until(() => Modules(page).Length == 3 && Model<ScanPageModel>(page).CalistoDevices[0] != listed, "scanning again");
+                await Get<IDatabaseRepository<WiFiNetwork>>().DeleteItem(saved.Id);
+
+                // VVM_9E5 is not on Wi-Fi and nothing is saved on the phone: its Wi-Fi page opens.
+                Choose(page, "TortaTro CONNECT 9E5");
+                UntilDisconnectFinished(() => Tap(AppHost.WaitForPage<SelectCalistoModuleWiFiPage>(), "Back"));
+                // VVM_7C3 again, so that the access point saved on it is deleted below.
+                Choose(page, "TortaTro CONNECT 7C3");
+                AppHost.WaitForPage<SelectCalistoModuleWiFiPage>();
+            }
+            finally
+            {
+                await ForgetWiFi(dockside);
+            }
+        }
+
+        [Fact]
+        public async Task ModuleWiFiPageCancelWhileJoining_TheNextTryHasItsFullTimeBeforeItIsRefused()
+        {
+            const string dockside = "A0:B1:C2:00:00:03";
+            try
+            {
+                Choose(OpenScanPage(), "TortaTro CONNECT 7C3");
+                var wifiPage = AppHost.WaitForPage<SelectCalistoModuleWiFiPage>();
+                var model = Model<SelectCalistoModuleWiFiPageModel>(wifiPage);
+                Select(wifiPage, "Dockside");
+                EnterAndConnect("wrong");
+                Until(() => model.Progress >= 60, "half way through the first try");
+                var before = HeadlessPlatform.Invoke(() => model.WiFiNetworks);
+                PressInPopup("Cancel");
+                Until(() => model.WiFiNetworks != before && Networks(wifiPage).Contains("Dockside"), "scanning again");
+
+                Select(wifiPage, "Dockside");
+                EnterAndConnect("wrong");
+                var alert = HeadlessPlatform.WaitForDialog(TimeSpan.FromSeconds(40));
+                Assert.Equal("Unable to connect", alert?.Title);
+                // The progress of the second try ran to its end before the refusal.
+                Assert.True(HeadlessPlatform.Invoke(() => model.Progress) >= 100, "progress " + model.Progress);
+                alert.Answer(true);
+            }
+            finally
+            {
+                await ForgetWiFi(dockside);
+            }
+        }
+
         // Taps the button, or the tappable view, showing this text.
         static void Tap(Page page, string text) => HeadlessPlatform.Invoke(() =>
         {

@@ -442,8 +442,11 @@ namespace Elsavan.PageModels
         private async Task CancelTapExecuted()
         {
             // Stop the connect timer first so it cannot open the connected view after the user has
-            // cancelled.
+            // cancelled. The module WiFi timer is stopped too, so it cannot hold off the "not
+            // connected" statuses of a later attempt or cancel that attempt's token.
             _connectTimer.Stop();
+            _moduleWiFiConnectionTimer?.Stop();
+            _moduleWiFiConnectionTimerIsRunning = false;
 
             // _cancelled stays true until listeners are resubscribed. It stops the scan loop and
             // the progress delay.

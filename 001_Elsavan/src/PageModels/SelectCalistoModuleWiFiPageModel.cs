@@ -670,6 +670,11 @@ namespace Elsavan.PageModels
 
             _cancellationTokenSource?.Cancel();
 
+            // The attempt's timeout timer is stopped too, so it cannot cancel the token of the
+            // rescan or of a later attempt, nor let that attempt's failures through early.
+            _moduleWiFiConnectionTimer?.Stop();
+            _moduleWiFiConnectionTimerIsRunning = false;
+
             MessagingCenter.Unsubscribe<IWiFiService, AccessPoint>
                 (this, WiFiMessaging.ScanResponse);
 
