@@ -483,10 +483,11 @@ namespace Elsavan.PageModels
             MessagingCenter.Unsubscribe<IWiFiService, AccessPoint>
                 (this, WiFiMessaging.ScanResponse);
 
-            // Offering a saved network needs a non-empty scan result and the option passed in
-            // Init. Saved rows are first narrowed to the current user and dealer, then matched by
-            // BSSID, and the one with the lowest PriorityIndex wins.
-            if (_checkForSavedMobileDeviceWiFiMatch && _wifiNetworks != null && _wifiNetworks.Count > 0)
+            // Offering a saved network needs a non-empty scan result, the option passed in Init
+            // and a scan that was not cut short (a cancel or a connect cancels its token). Saved
+            // rows are first narrowed to the current user and dealer, then matched by BSSID, and
+            // the one with the lowest PriorityIndex wins.
+            if (_checkForSavedMobileDeviceWiFiMatch && !_cancellationTokenSource.IsCancellationRequested && _wifiNetworks != null && _wifiNetworks.Count > 0)
             {
                 var savedWiFiNetworks = await _wifiNetworkDatabaseRepository.GetItems();
 
@@ -1011,11 +1012,12 @@ namespace Elsavan.PageModels
         private void Refresh()
         {
             // Only one refresh runs at a time. Further pull-to-refresh requests are ignored until
-            // the scan finishes and clears the flags.
+            // the scan finishes and clears the flags. The flag is set first, because showing the
+            // refresh indicator runs the refresh command again.
             if (!_refreshInProgress)
             {
-                IsPullToRefreshing = true;
                 _refreshInProgress = true;
+                IsPullToRefreshing = true;
                 Task.Run(async () => {
                     await ScanForWiFiNetworks();
                     IsPullToRefreshing = false;
