@@ -7,12 +7,14 @@ using Elsavan.Core.Contracts;
 using Elsavan.Core.Models.Bluetooth.WiFi;
 using Elsavan.Core.Services.Bluetooth;
 using Elsavan.Core.Services.Cloud;
+using Elsavan.Database;
 using Elsavan.Database.Models;
 using Elsavan.PageModels;
 using Elsavan.Pages;
 using Elsavan.Views.Models;
 using FreshMvvm;
 using Xamarin.Forms;
+using Xamarin.Essentials;
 using Xamarin.Forms.Headless;
 using Xunit;
 using static Elsavan.Tests.AppHost;
@@ -232,6 +234,42 @@ namespace Elsavan.Tests
                 MessagingCenter.Unsubscribe<IWiFiService, Tuple<bool, int>>(status, WiFiMessaging.ConnectionStatus);
                 Leave();
                 ScanConnectTests.ForgetWiFi("A0:B1:C2:00:00:05").Wait();
+            }
+        }
+
+        [Fact]
+        public void EditOffersANetworkSavedOnThePhone_CancelledThenAnotherJoinedByHandIsSavedOnThePhone()
+        {
+            const string chandlery = "A0:B1:C2:00:00:05", harbour = "A0:B1:C2:00:00:01";
+            var page = Connect();
+            try
+            {
+                // Chandlery is saved on the phone with a password the module is refused with.
+                FreshIOC.Container.Resolve<IDatabaseRepository<WiFiNetwork>>().Save(new WiFiNetwork
+                {
+                    Id = Guid.NewGuid(), Ssid = "Chandlery", BSSID = chandlery, Security = WiFiSecurity.WPA_WPA2_PSK, PriorityIndex = 1,
+                    UserId = FreshIOC.Container.Resolve<ICloudService>().UserId, DealerNumber = FreshIOC.Container.Resolve<ILicenseClientService>().License.DealerNumber
+                }).Wait();
+                SecureStorage.SetAsync(chandlery, "wrong").Wait();
+                Run(page, "ManageWiFiCommand");
+                Run(AppHost.WaitForPage<ModuleWiFiManagementPage>(), "EditCommand");
+                var edit = AppHost.WaitForPage<SelectCalistoModuleWiFiPage>();
+                Dialog("Auto connect").Answer(true);
+                Until(() => HeadlessPlatform.Popups.LastOrDefault() is CommunicationPage, "joining Chandlery");
+                Assert.Empty(HeadlessPlatform.Dialogs); // offered once
+                Press(HeadlessPlatform.Popups.Last(), "Cancel");
+                // The fresh scan offers it again; the user joins the module's own network by hand.
+                Dialog("Auto connect").Answer(false);
+                Select(edit, n => ((WiFiNetwork)n).Ssid == "HarbourOffice");
+                ScanConnectTests.EnterAndConnect("tideline42");
+                AppHost.WaitForPage<ConnectedModulePage>();
+                Assert.Contains(FreshIOC.Container.Resolve<IDatabaseRepository<WiFiNetwork>>().GetItems().Result, n => n.BSSID == harbour);
+                Assert.Equal("tideline42", SecureStorage.GetAsync(harbour).Result);
+            }
+            finally
+            {
+                Leave();
+                ScanConnectTests.ForgetWiFi(chandlery, harbour).Wait();
             }
         }
 

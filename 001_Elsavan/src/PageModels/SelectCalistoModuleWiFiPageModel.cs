@@ -794,6 +794,10 @@ namespace Elsavan.PageModels
 
         private async Task Connect(object password, bool requiresManualConnect = false)
         {
+            // A network chosen here is a new one, even after an auto-connect offer that failed or
+            // was cancelled, so its password and database row are saved on success.
+            _isConnectingToExistingNetwork = false;
+
             // Closes the password or manual-entry popup before the progress popup is pushed.
             await this.PopPopupPageModel();
 
