@@ -439,12 +439,16 @@ namespace Elsavan.PageModels
 
         private async Task ScanForWiFiNetworks()
         {
-            // Clear WiFiNetwork list if there are any entries in it.
-            if (WiFiNetworks != null && WiFiNetworks.Count > 0)
+            // Clear WiFiNetwork list if there are any entries in it. The list is bound to the UI,
+            // so the clear is posted to the main thread, ahead of the scan responses.
+            Device.BeginInvokeOnMainThread(() =>
             {
-                WiFiNetworks.Clear();
-                WiFiNetworks = new ObservableCollection<WiFiNetwork>();
-            }
+                if (WiFiNetworks != null && WiFiNetworks.Count > 0)
+                {
+                    WiFiNetworks.Clear();
+                    WiFiNetworks = new ObservableCollection<WiFiNetwork>();
+                }
+            });
 
             // Subscribe to scan results from module.
             MessagingCenter.Subscribe<IWiFiService, AccessPoint>
