@@ -660,6 +660,9 @@ namespace Elsavan.PageModels
                     DependencyService.Get<ISystemLog>()
                         .Info("ScanPageModel.OnConnectionStatusUpdate: Module WiFi Not Connected. Saved network configurations available. Scanning for matching Access Points from module...");
 
+                    // Results of an earlier attempt are dropped, so only networks in range now match.
+                    _wiFiNetworkScanResults = null;
+
                     MessagingCenter.Subscribe<IWiFiService, AccessPoint>(this, WiFiMessaging.ScanResponse, (sender, arg2) =>
                     {
                         OnWiFiScanResponse(arg2);
