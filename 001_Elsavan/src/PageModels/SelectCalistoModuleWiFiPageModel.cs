@@ -874,6 +874,12 @@ namespace Elsavan.PageModels
             }
             catch (Exception)
             {
+                // The progress popup is closed again and the failure shown, as for a failed connect.
+                Device.BeginInvokeOnMainThread(async () =>
+                {
+                    await this.PopPopupPageModel();
+                    await CoreMethods.DisplayAlert(AppResources.UnableToConnect, AppResources.ModuleUnableToConnectCheckRangeAndPassword, AppResources.OK);
+                });
             }
         }
 
