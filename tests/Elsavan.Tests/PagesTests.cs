@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Elsavan.Database.Models;
 using Elsavan.Models;
 using Elsavan.PageModels;
@@ -31,7 +32,7 @@ namespace Elsavan.Tests
         }
 
         [Fact]
-        public void EveryPageResolvedFromItsPageModelLoadsWithItsBindings()
+        public async Task EveryPageResolvedFromItsPageModelLoadsWithItsBindings()
         {
             AppHost.StartApp();
             var device = new CalistoDevice { Id = Guid.NewGuid(), Name = "TortaTro CONNECT 001", SerialNumber = "EM-001", Address = "00:11:22:33:44:55" };
@@ -74,9 +75,9 @@ namespace Elsavan.Tests
             // A popup pushed with its page type is bound to its page model, initialised with the data.
             var sender = HeadlessPlatform.Invoke(() => FreshIOC.Container.Resolve<ScanPageModel>());
             var options = new EnterWiFiPasswordPopupPageOptions { WiFiNetwork = network };
-            HeadlessPlatform.InvokeAsync(() => sender.PushPopupPageModel<EnterWiFiPasswordPopupPageModel, EnterWiFiPasswordPopupPage>(options)).Wait();
+            await HeadlessPlatform.InvokeAsync(() => sender.PushPopupPageModel<EnterWiFiPasswordPopupPageModel, EnterWiFiPasswordPopupPage>(options));
             var popup = HeadlessPlatform.Popups.Single();
-            HeadlessPlatform.InvokeAsync(() => PopupNavigation.Instance.PopAsync()).Wait();
+            await HeadlessPlatform.InvokeAsync(() => PopupNavigation.Instance.PopAsync());
             Assert.Equal("Marina", Assert.IsType<EnterWiFiPasswordPopupPageModel>(popup.BindingContext).WiFiNetworkSsid);
         }
     }
