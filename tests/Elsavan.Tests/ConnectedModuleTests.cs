@@ -59,7 +59,7 @@ namespace Elsavan.Tests
             return AppHost.WaitForPage<ConnectedModulePage>();
         }
 
-        static bool WebConfigurationListens => HeadlessPlatform.Invoke(() => (typeof(Xamarin.Essentials.Connectivity)
+        static bool WebConfigurationListens => HeadlessPlatform.Invoke(() => (typeof(Connectivity)
             .GetField("ConnectivityChanged", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null) as Delegate)?
             .GetInvocationList().Any(d => d.Target is WebChatBotConfigurationPageModel) == true);
 
@@ -245,12 +245,7 @@ namespace Elsavan.Tests
             try
             {
                 // Chandlery is saved on the phone with a password the module is refused with.
-                FreshIOC.Container.Resolve<IDatabaseRepository<WiFiNetwork>>().Save(new WiFiNetwork
-                {
-                    Id = Guid.NewGuid(), Ssid = "Chandlery", BSSID = chandlery, Security = WiFiSecurity.WPA_WPA2_PSK, PriorityIndex = 1,
-                    UserId = FreshIOC.Container.Resolve<ICloudService>().UserId, DealerNumber = FreshIOC.Container.Resolve<ILicenseClientService>().License.DealerNumber
-                }).Wait();
-                SecureStorage.SetAsync(chandlery, "wrong").Wait();
+                ScanConnectTests.SaveOnPhone("Chandlery", chandlery, "wrong").Wait();
                 Run(page, "ManageWiFiCommand");
                 Run(AppHost.WaitForPage<ModuleWiFiManagementPage>(), "EditCommand");
                 var edit = AppHost.WaitForPage<SelectCalistoModuleWiFiPage>();

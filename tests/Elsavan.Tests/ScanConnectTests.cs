@@ -114,6 +114,19 @@ namespace Elsavan.Tests
             return status.Task.Result;
         }
 
+        // Saves a secured network on the phone for this user and dealer, with its password, as a join does.
+        internal static async Task<WiFiNetwork> SaveOnPhone(string ssid, string bssid, string password)
+        {
+            var network = new WiFiNetwork
+            {
+                Id = Guid.NewGuid(), Ssid = ssid, BSSID = bssid, Security = Core.Models.Bluetooth.WiFi.WiFiSecurity.WPA_WPA2_PSK,
+                PriorityIndex = 1, UserId = Get<ICloudService>().UserId, DealerNumber = Get<ILicenseClientService>().License.DealerNumber
+            };
+            await Get<IDatabaseRepository<WiFiNetwork>>().Save(network);
+            await SecureStorage.SetAsync(bssid, password);
+            return network;
+        }
+
         // Leaves VVM_7C3 as the data file has it (not on Wi-Fi, nothing saved) and the phone
         // without these networks.
         internal static async Task ForgetWiFi(params string[] bssids)
@@ -329,12 +342,7 @@ namespace Elsavan.Tests
                     settings = Get<IUserSettings>();
                     autoConnect = settings.AutoConnectWiFiNetwork;
                     settings.AutoConnectWiFiNetwork = OnOffToggle.On;
-                    await Get<IDatabaseRepository<WiFiNetwork>>().Save(new WiFiNetwork
-                    {
-                        Id = Guid.NewGuid(), Ssid = "Dockside", BSSID = dockside, Security = Core.Models.Bluetooth.WiFi.WiFiSecurity.WPA_WPA2_PSK,
-                        PriorityIndex = 1, UserId = Get<ICloudService>().UserId, DealerNumber = Get<ILicenseClientService>().License.DealerNumber
-                    });
-                    await SecureStorage.SetAsync(dockside, "bollard-7");
+                    await SaveOnPhone("Dockside", dockside, "bollard-7");
                 };
                 var page = OpenScanPage(saveOnPhone);
                 var shown = Choose(page, "TortaTro CONNECT 7C3");
@@ -393,17 +401,11 @@ namespace Elsavan.Tests
         public async Task CancelWhileTheModuleJoinsASavedNetwork_AnotherModuleChosenAtOnceGoesOnToItsWiFiPage()
         {
             const string dockside = "A0:B1:C2:00:00:03";
-            var saved = new WiFiNetwork { Id = Guid.NewGuid(), Ssid = "Dockside", BSSID = dockside, Security = Core.Models.Bluetooth.WiFi.WiFiSecurity.WPA_WPA2_PSK, PriorityIndex = 1 };
+            var saved = (WiFiNetwork)null;
             try
             {
                 // Dockside is saved on the phone with a password the module is refused with.
-                var page = OpenScanPage(async () =>
-                {
-                    saved.UserId = Get<ICloudService>().UserId;
-                    saved.DealerNumber = Get<ILicenseClientService>().License.DealerNumber;
-                    await Get<IDatabaseRepository<WiFiNetwork>>().Save(saved);
-                    await SecureStorage.SetAsync(dockside, "wrong");
-                });
+                var page = OpenScanPage(async () => saved = await SaveOnPhone("Dockside", dockside, "wrong"));
                 var shown = Choose(page, "TortaTro CONNECT 7C3");
                 Until(() => { lock (shown) return shown.Contains("Progress 5"); }, "joining Dockside");
                 var listed = HeadlessPlatform.Invoke(() => Model<ScanPageModel>(page).CalistoDevices[0]);
