@@ -204,11 +204,16 @@ namespace Elsavan.Tests
         {
             using (var rec = await Connect(NotOnWiFi))
             {
-                // The third is a long reconnect; the fourth and fifth are soft again.
+                // The third is a long reconnect; the fourth and fifth are soft again. As the
+                // watchdog does, each comes after the one before has ended: the long one ends
+                // with the module set up again.
                 for (int reconnects = 1; reconnects <= 5; reconnects++)
+                {
                     await Driver.Reconnect();
-                Until(() => rec.SetupsComplete.Count == 2);
-                Assert.Single(rec.States.Items, "DISCONNECTING");
+                    Assert.Equal(reconnects < 3 ? 0 : 1, rec.States.Items.Count(s => s == "DISCONNECTING"));
+                    if (reconnects == 3)
+                        Until(() => rec.SetupsComplete.Count == 2);
+                }
                 await Ble.Disconnect(false);
             }
         }
