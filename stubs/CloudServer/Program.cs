@@ -1,5 +1,5 @@
 // Stands in for the licensing server and the cloud device/configuration APIs that
-// 003_ElsavanCore's CloudService and InternetConnectionStatus call (CloudConstants URLs).
+// Elsavan.Core's CloudService and InternetConnectionStatus call (CloudConstants URLs).
 // Usage: CloudServer <port> [devices.json]; the data file may also come from CLOUDSERVER_DATA.
 using System;
 using System.IO;
