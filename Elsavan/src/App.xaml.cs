@@ -191,7 +191,7 @@ namespace Elsavan
             // The startup screen, not the master-detail container, becomes MainPage. The
             // master-detail is reached later by name.
             var app = new FreshNavigationContainer(FreshPageModelResolver.ResolvePageModel<AppStartupPageModel>());
-            Application.Current.MainPage = (Page)app;
+            Application.Current.MainPage = app;
         }
 
         private static async Task Logout()

@@ -43,11 +43,11 @@ namespace Elsavan.Pages
             {
                 if (App.IsConnected)
                 {
-                    ((MasterDetailPage)App.ConnectedMasterDetailNavigationContainer).IsPresented = !((MasterDetailPage)App.ConnectedMasterDetailNavigationContainer).IsPresented;
+                    App.ConnectedMasterDetailNavigationContainer.IsPresented = !App.ConnectedMasterDetailNavigationContainer.IsPresented;
                 }
                 else
                 {
-                    ((MasterDetailPage)App.MainMasterDetailNavigationContainer).IsPresented = !((MasterDetailPage)App.MainMasterDetailNavigationContainer).IsPresented;
+                    App.MainMasterDetailNavigationContainer.IsPresented = !App.MainMasterDetailNavigationContainer.IsPresented;
                 }
             }
         }

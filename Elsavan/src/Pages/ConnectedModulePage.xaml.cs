@@ -49,8 +49,8 @@ namespace Elsavan.Pages
             // Each notification toggles the menu rather than setting it, so the same property name
             // raised twice in a row opens and then closes it.
             if (e.PropertyName == "AccessHamburgerMenu")
-                ((MasterDetailPage)App.ConnectedMasterDetailNavigationContainer).IsPresented
-                    = !((MasterDetailPage)App.ConnectedMasterDetailNavigationContainer).IsPresented;
+                App.ConnectedMasterDetailNavigationContainer.IsPresented
+                    = !App.ConnectedMasterDetailNavigationContainer.IsPresented;
         }
 
         #endregion

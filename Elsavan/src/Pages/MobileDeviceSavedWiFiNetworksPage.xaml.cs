@@ -45,11 +45,11 @@ namespace Elsavan.Pages
             {
                 if (App.IsConnected)
                 {
-                    ((MasterDetailPage)App.ConnectedMasterDetailNavigationContainer).IsPresented = !((MasterDetailPage)App.ConnectedMasterDetailNavigationContainer).IsPresented;
+                    App.ConnectedMasterDetailNavigationContainer.IsPresented = !App.ConnectedMasterDetailNavigationContainer.IsPresented;
                 }
                 else
                 {
-                    ((MasterDetailPage)App.MainMasterDetailNavigationContainer).IsPresented = !((MasterDetailPage)App.MainMasterDetailNavigationContainer).IsPresented;
+                    App.MainMasterDetailNavigationContainer.IsPresented = !App.MainMasterDetailNavigationContainer.IsPresented;
                 }
             }
         }

@@ -29,9 +29,9 @@ namespace Elsavan.Pages {
             // read.
             if (e.PropertyName == nameof(_pageModel.AccessHamburgerMenu)) {
                 if (App.IsConnected) {
-                    ((MasterDetailPage)App.ConnectedMasterDetailNavigationContainer).IsPresented = !((MasterDetailPage)App.ConnectedMasterDetailNavigationContainer).IsPresented;
+                    App.ConnectedMasterDetailNavigationContainer.IsPresented = !App.ConnectedMasterDetailNavigationContainer.IsPresented;
                 } else {
-                    ((MasterDetailPage)App.MainMasterDetailNavigationContainer).IsPresented = !((MasterDetailPage)App.MainMasterDetailNavigationContainer).IsPresented;
+                    App.MainMasterDetailNavigationContainer.IsPresented = !App.MainMasterDetailNavigationContainer.IsPresented;
                 }
             }
         }
