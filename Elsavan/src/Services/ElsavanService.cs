@@ -103,34 +103,31 @@ namespace Elsavan.Services
                 // false.
                 if (result.Result != null && result.Result.IsSuccessStatusCode)
                 {
-                    var s = new ServiceResponseBase
+                    return new ServiceResponseBase
                     {
                         IsSuccess = true,
                         IsNetworkConnected = IsNetworkConnected,
                         ErrorMessage = ""
                     };
-                    return s;
                 }
                 else
                 {
-                    var s = new ServiceResponseBase
+                    return new ServiceResponseBase
                     {
                         IsSuccess = false,
                         IsNetworkConnected = IsNetworkConnected,
                         ErrorMessage = ""
                     };
-                    return s;
                 }
             }
             catch (Exception)
             {
-                var s = new ServiceResponseBase
+                return new ServiceResponseBase
                 {
                     IsSuccess = false,
                     IsNetworkConnected = IsNetworkConnected,
                     ErrorMessage = ""
                 };
-                return s;
             }
         }
 
@@ -155,34 +152,31 @@ namespace Elsavan.Services
 
                 if (result.Result != null && result.Result.IsSuccessStatusCode)
                 {
-                    var s = new ServiceResponseBase
+                    return new ServiceResponseBase
                     {
                         IsSuccess = true,
                         IsNetworkConnected = IsNetworkConnected,
                         ErrorMessage = ""
                     };
-                    return s;
                 }
                 else
                 {
-                    var s = new ServiceResponseBase
+                    return new ServiceResponseBase
                     {
                         IsSuccess = false,
                         IsNetworkConnected = IsNetworkConnected,
                         ErrorMessage = ""
                     };
-                    return s;
                 }
             }
             catch (Exception)
             {
-                var s = new ServiceResponseBase
+                return new ServiceResponseBase
                 {
                     IsSuccess = false,
                     IsNetworkConnected = IsNetworkConnected,
                     ErrorMessage = ""
                 };
-                return s;
             }
         }
     }
