@@ -59,7 +59,7 @@ namespace Elsavan.Pages
         /// top row, 1 for the next, and so on). Networks are matched to stored rows by BSSID, and a
         /// network with no stored row still advances the index.
         /// </summary>
-        private async void WifiNetworksList_ItemsReordered(object s, ItemReorderedEventArgs e)
+        private async void WifiNetworksList_ItemsReordered(object sender, ItemReorderedEventArgs e)
         {
             // Failures are swallowed so a failed save never crashes the async void handler. The
             // on-screen order can then differ from the stored order.
