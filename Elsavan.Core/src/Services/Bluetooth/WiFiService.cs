@@ -142,50 +142,50 @@ namespace Elsavan.Core.Services.Bluetooth
         private void CreateCharacteristicNotificationList()
         {
             _characteristicNotificationList = new List<BLECharacteristicInfo>();
-            var bci = new BLECharacteristicInfo();
-            bci.ServiceUUID = _gattServiceInfo.Uuid;
-            bci.CharacteristicUUID = _gattServiceInfo.Characteristics
+            var scanControlPointNotification = new BLECharacteristicInfo();
+            scanControlPointNotification.ServiceUUID = _gattServiceInfo.Uuid;
+            scanControlPointNotification.CharacteristicUUID = _gattServiceInfo.Characteristics
                 .Where(c => c.Name == CHARACTERISTIC_SCAN_CONTROL_POINT)
                 .FirstOrDefault()?.Uuid;
-            bci.DescriptorUUID = _characteristicDescriptorUUID;
-            bci.Notify = true;
-            _characteristicNotificationList.Add(bci);
+            scanControlPointNotification.DescriptorUUID = _characteristicDescriptorUUID;
+            scanControlPointNotification.Notify = true;
+            _characteristicNotificationList.Add(scanControlPointNotification);
 
-            var bci2 = new BLECharacteristicInfo();
-            bci2.ServiceUUID = _gattServiceInfo.Uuid;
-            bci2.CharacteristicUUID = _gattServiceInfo.Characteristics
+            var scanResponseNotification = new BLECharacteristicInfo();
+            scanResponseNotification.ServiceUUID = _gattServiceInfo.Uuid;
+            scanResponseNotification.CharacteristicUUID = _gattServiceInfo.Characteristics
                 .Where(c => c.Name == CHARACTERISTIC_SCAN_RESPONSE)
                 .FirstOrDefault()?.Uuid;
-            bci2.DescriptorUUID = _characteristicDescriptorUUID;
-            bci2.Notify = true;
-            _characteristicNotificationList.Add(bci2);
+            scanResponseNotification.DescriptorUUID = _characteristicDescriptorUUID;
+            scanResponseNotification.Notify = true;
+            _characteristicNotificationList.Add(scanResponseNotification);
 
-            var bci3 = new BLECharacteristicInfo();
-            bci3.ServiceUUID = _gattServiceInfo.Uuid;
-            bci3.CharacteristicUUID = _gattServiceInfo.Characteristics
+            var connectControlPointNotification = new BLECharacteristicInfo();
+            connectControlPointNotification.ServiceUUID = _gattServiceInfo.Uuid;
+            connectControlPointNotification.CharacteristicUUID = _gattServiceInfo.Characteristics
                 .Where(c => c.Name == CHARACTERISTIC_CONNECT_CONTROL_POINT)
                 .FirstOrDefault()?.Uuid;
-            bci3.DescriptorUUID = _characteristicDescriptorUUID;
-            bci3.Notify = true;
-            _characteristicNotificationList.Add(bci3);
+            connectControlPointNotification.DescriptorUUID = _characteristicDescriptorUUID;
+            connectControlPointNotification.Notify = true;
+            _characteristicNotificationList.Add(connectControlPointNotification);
 
-            var bci4 = new BLECharacteristicInfo();
-            bci4.ServiceUUID = _gattServiceInfo.Uuid;
-            bci4.CharacteristicUUID = _gattServiceInfo.Characteristics
+            var readSavedAPNotification = new BLECharacteristicInfo();
+            readSavedAPNotification.ServiceUUID = _gattServiceInfo.Uuid;
+            readSavedAPNotification.CharacteristicUUID = _gattServiceInfo.Characteristics
                 .Where(c => c.Name == CHARACTERISTIC_READ_SAVED_AP)
                 .FirstOrDefault()?.Uuid;
-            bci4.DescriptorUUID = _characteristicDescriptorUUID;
-            bci4.Notify = true;
-            _characteristicNotificationList.Add(bci4);
+            readSavedAPNotification.DescriptorUUID = _characteristicDescriptorUUID;
+            readSavedAPNotification.Notify = true;
+            _characteristicNotificationList.Add(readSavedAPNotification);
 
-            var bci5 = new BLECharacteristicInfo();
-            bci5.ServiceUUID = _gattServiceInfo.Uuid;
-            bci5.CharacteristicUUID = _gattServiceInfo.Characteristics
+            var signalStrengthNotification = new BLECharacteristicInfo();
+            signalStrengthNotification.ServiceUUID = _gattServiceInfo.Uuid;
+            signalStrengthNotification.CharacteristicUUID = _gattServiceInfo.Characteristics
                 .Where(c => c.Name == CHARACTERISTIC_SIGNAL_STRENGTH)
                 .FirstOrDefault()?.Uuid;
-            bci5.DescriptorUUID = _characteristicDescriptorUUID;
-            bci5.Notify = true;
-            _characteristicNotificationList.Add(bci5);
+            signalStrengthNotification.DescriptorUUID = _characteristicDescriptorUUID;
+            signalStrengthNotification.Notify = true;
+            _characteristicNotificationList.Add(signalStrengthNotification);
         }
 
         public void ConnectControlPoint()
