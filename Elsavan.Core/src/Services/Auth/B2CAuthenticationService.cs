@@ -151,8 +151,7 @@ namespace Elsavan.Core.Services.Auth
             s = s.Replace('-', '+').Replace('_', '/');
             s = s.PadRight(s.Length + (4 - s.Length % 4) % 4, '=');
             var byteArray = Convert.FromBase64String(s);
-            var count = byteArray.Count();
-            return Encoding.UTF8.GetString(byteArray, 0, count);
+            return Encoding.UTF8.GetString(byteArray, 0, byteArray.Count());
         }
 
         public UserContext UpdateUserInfo(AuthenticationResult ar)

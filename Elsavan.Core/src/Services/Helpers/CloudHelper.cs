@@ -67,8 +67,7 @@ namespace Elsavan.Core.Services.Helpers
             // added. Base64url omits this padding, and Convert.FromBase64String requires it.
             s = s.PadRight(s.Length + (4 - s.Length % 4) % 4, '=');
             var byteArray = Convert.FromBase64String(s);
-            var decoded = Encoding.UTF8.GetString(byteArray, 0, byteArray.Count());
-            return decoded;
+            return Encoding.UTF8.GetString(byteArray, 0, byteArray.Count());
         }
     }
 }
