@@ -104,7 +104,7 @@ namespace Elsavan.Core.Services.Bluetooth
         {
 
 
-            // Set here and never cleared in the code shown.
+            // Set here and never cleared.
             _configuringNotification = true;
 
             DependencyService.Get<ISystemLog>().Info($"ConfigureCharacteristicNotification");
