@@ -703,22 +703,22 @@ namespace Elsavan.PageModels
         {
             base.ViewIsAppearing(sender, e);
 
-            MessagingCenter.Subscribe<IWiFiService, int>(this, WiFiMessaging.SignalStrength, (sender1, arg) =>
+            MessagingCenter.Subscribe<IWiFiService, int>(this, WiFiMessaging.SignalStrength, (wiFiService, arg) =>
             {
                 OnSignalStrengthUpdate(arg);
             });
 
-            MessagingCenter.Subscribe<IWiFiService, Tuple<bool, int>>(this, WiFiMessaging.ConnectionStatus, (sender2, arg) =>
+            MessagingCenter.Subscribe<IWiFiService, Tuple<bool, int>>(this, WiFiMessaging.ConnectionStatus, (wiFiService, arg) =>
             {
                 OnConnectionStatusUpdate(arg);
             });
 
-            MessagingCenter.Subscribe<IModuleCloudService, int>(this, ModuleCloudServiceMessaging.ControlPointUpdateProgress, (sender3, arg) =>
+            MessagingCenter.Subscribe<IModuleCloudService, int>(this, ModuleCloudServiceMessaging.ControlPointUpdateProgress, (moduleCloudService, arg) =>
             {
                 OnControlPointUpdateProgress(arg);
             });
 
-            MessagingCenter.Subscribe<IBLEService, string>(this, BLEConstants.BLE_STATE_CHANGED, (sender4, arg) =>
+            MessagingCenter.Subscribe<IBLEService, string>(this, BLEConstants.BLE_STATE_CHANGED, (bleService, arg) =>
             {
                 OnBleStateChanged(arg);
             });
@@ -1029,9 +1029,9 @@ namespace Elsavan.PageModels
                     _savedWiFiReadResponseTimer = new SystemTimer(_savedWiFiReadResponseTimeout) { AutoReset = false };
                     _savedWiFiReadResponseTimer.Elapsed += SavedWiFiReadResponseTimerElapsed;
                     _savedWiFiReadResponseTimer.Start();
-                    MessagingCenter.Subscribe<IWiFiService, AccessPoint>(this, WiFiMessaging.ReadResponse, (sender, arg1) =>
+                    MessagingCenter.Subscribe<IWiFiService, AccessPoint>(this, WiFiMessaging.ReadResponse, (sender, accessPoint) =>
                     {
-                        OnSavedWiFiReadResponse(arg1, arg.Item2);
+                        OnSavedWiFiReadResponse(accessPoint, arg.Item2);
                     });
                     DependencyService.Get<IWiFiService>().ReadAccessPoints();
                 }
