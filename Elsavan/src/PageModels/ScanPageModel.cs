@@ -663,9 +663,9 @@ namespace Elsavan.PageModels
                     // Results of an earlier attempt are dropped, so only networks in range now match.
                     _wiFiNetworkScanResults = null;
 
-                    MessagingCenter.Subscribe<IWiFiService, AccessPoint>(this, WiFiMessaging.ScanResponse, (sender, arg2) =>
+                    MessagingCenter.Subscribe<IWiFiService, AccessPoint>(this, WiFiMessaging.ScanResponse, (sender, accessPoint) =>
                     {
-                        OnWiFiScanResponse(arg2);
+                        OnWiFiScanResponse(accessPoint);
                     });
 
                     // Up to three scans 2000 ms apart, about 6 s in total. Cancelling the token

@@ -150,7 +150,7 @@ namespace Elsavan.PageModels
             // The matching unsubscribe is in ViewIsDisappearing, so BLE state changes only update
             // the page while it is visible.
             MessagingCenter.Subscribe<IBLEService, string>
-                (this, BLEConstants.BLE_STATE_CHANGED, (sender4, arg) =>
+                (this, BLEConstants.BLE_STATE_CHANGED, (bleService, arg) =>
                 {
                     OnBleStateChanged(arg);
                 });
@@ -772,9 +772,9 @@ namespace Elsavan.PageModels
 
             // Subscribe to connection status
             MessagingCenter.Subscribe<IWiFiService, Tuple<bool, int>>
-                (this, WiFiMessaging.ConnectionStatus, async (sender, arg3) =>
+                (this, WiFiMessaging.ConnectionStatus, async (sender, arg) =>
                 {
-                    await OnConnectionStatusUpdate(arg3);
+                    await OnConnectionStatusUpdate(arg);
                 });
 
             // Subscribing before this read ensures the first status reply is not missed.
@@ -845,9 +845,9 @@ namespace Elsavan.PageModels
 
                     // Subscribe to connection status
                     MessagingCenter.Subscribe<IWiFiService, Tuple<bool, int>>
-                        (this, WiFiMessaging.ConnectionStatus, async (sender, arg3) =>
+                        (this, WiFiMessaging.ConnectionStatus, async (sender, arg) =>
                         {
-                            await OnConnectionStatusUpdate(arg3);
+                            await OnConnectionStatusUpdate(arg);
                         });
                     
                     // A cancel tap that lands between the subscribe and this point skips the
