@@ -563,13 +563,13 @@ namespace Elsavan.PageModels
             }
             else
             {
-                var s = o.ToString();
+                var input = o.ToString();
                 var separator = EnterWiFiPasswordPopupPageOptions.NETWORK_NAME_PASS_SEPARATOR;
 
                 // Expected input is "ssid<separator>password". Anything other than exactly two
                 // parts, such as a separator inside the password, is treated as invalid input, and
                 // the user is sent back to a fresh scan.
-                var networkNamePassword = s.Split(new string[] { separator }, StringSplitOptions.None);
+                var networkNamePassword = input.Split(new string[] { separator }, StringSplitOptions.None);
 
                 if (networkNamePassword.Length == 2)
                 {
