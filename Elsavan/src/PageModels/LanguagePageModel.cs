@@ -51,7 +51,7 @@ namespace Elsavan.PageModels
 			// handler is attached.
 			actionSheetView.CompletionEvent += (sender, args) =>
 			{
-				var value = (args as ModalActionSheetPage.CompletionEventArgs).SelectedOption;
+				var value = args.SelectedOption;
 				// A null selection and the localized Cancel label both skip the rebuild.
 				if (value != null)
 				{

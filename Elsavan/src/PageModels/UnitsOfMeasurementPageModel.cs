@@ -22,7 +22,7 @@ namespace Elsavan.PageModels
             // option is picked.
             modal.CompletionEvent += (sender, args) =>
             {
-                var choice = ((ModalActionSheetPage.CompletionEventArgs)args).SelectedOption;
+                var choice = args.SelectedOption;
                 if (choice == null) return;
 
                 // Matching compares localized display labels, so the Metric and ImperialUS strings
