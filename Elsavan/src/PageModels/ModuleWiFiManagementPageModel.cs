@@ -62,8 +62,7 @@ namespace Elsavan.PageModels
             // null as the selected device.
             if (initData != null && initData is CalistoDevice)
             {
-                var device = (CalistoDevice)initData;
-                _calistoDevice = device;
+                _calistoDevice = (CalistoDevice)initData;
             }
         }
 
